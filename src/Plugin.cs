@@ -237,6 +237,7 @@ namespace GK2MoveBuilding
                 }
                 var updateDockPoints = AccessTools.Method(typeof(BuildController), "UpdateDockPointsHints");
                 if (updateDockPoints != null) harmony.Patch(updateDockPoints, finalizer: new HarmonyMethod(typeof(Plugin), nameof(HintsFinalizer)));
+                GraveDiag.Patch(harmony);
             }
             catch (Exception e) { Log.LogError("Patch failed: " + e); }
 
@@ -252,14 +253,14 @@ namespace GK2MoveBuilding
             catch (Exception e) { Log.LogWarning("Rusty tools patch failed: " + e.Message); }
 
             var langEntry = Config.Bind("Language", "Language", "",
-                Cm.D("Language of this mod's texts: a code such as en, ru, pt-br, zh_cn, or your own with a file in the mod's Localization folder. Empty follows the game.", "Language"));
+                Cm.D("Language of this mod's texts: a code such as en, ru, pt-br, zh_cn, or your own with a file in the mod's Localization folder. Empty follows the game.", "Language", 0));
             ExtLoc.Override = langEntry.Value;
             langEntry.SettingChanged += delegate { ExtLoc.Override = langEntry.Value; };
             Diag.Bind(Config);
 
-            Diag.Own(new[] { "gk2.movebuilding.v1", "gk2.saintarchi.settings.v1" });
+            Diag.Own(new[] { MoveRecord.Key, SaSettings.Key }, null, null);
             Framework.TryRegister(this);
-            SaLink.Join(this);
+            SaLink.Join(this, null);
             EndCfgBatch();
             MoveRecord.Register();
 
@@ -558,7 +559,7 @@ namespace GK2MoveBuilding
             try { Upgrade.ShowAll(); } catch { }      // put hidden buildings back: the hides are gone with the hooks
             try { UpgradeIcon.Destroy(); } catch { }
             foreach (var id in new[] { Guid, Guid + ".upgrade", Guid + ".rusty" })
-                try { HarmonyLib.Harmony.UnpatchID(id); }
+                try { new HarmonyLib.Harmony(id).UnpatchAll(id); }
                 catch (Exception e) { Log.LogWarning("Unpatch " + id + ": " + e.Message); }
             try { MoveRecord.Unregister(); } catch { }
             // Instance is cleared only if it still points to this plugin, so a newer instance is

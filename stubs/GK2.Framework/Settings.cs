@@ -1,0 +1,65 @@
+// Stands in for the GK2 Mod Framework's settings list. Here each Add binds (or takes the already
+// bound) entry of that section and key in the mod's own ConfigFile and lists it, so reading or
+// writing a setting through the framework reads or writes the mod's own config entry.
+using System.Collections.Generic;
+using BepInEx.Configuration;
+
+namespace GK2.Framework
+{
+    public class Gk2Setting
+    {
+        public string Section { get; }
+        public string Key { get; }
+        public string Label { get; }
+        public string Description { get; }
+        public int Order { get; }
+        public ConfigEntryBase Entry { get; }
+
+        internal Gk2Setting(string section, string key, string label, string description, int order, ConfigEntryBase entry)
+        {
+            Section = section;
+            Key = key;
+            Label = label;
+            Description = description;
+            Order = order;
+            Entry = entry;
+        }
+    }
+
+    public class Gk2Settings
+    {
+        private readonly ConfigFile _config;
+        private readonly List<Gk2Setting> _all = new List<Gk2Setting>();
+
+        internal Gk2Settings(ConfigFile config)
+        {
+            _config = config;
+        }
+
+        public IReadOnlyList<Gk2Setting> All
+        {
+            get { return _all; }
+        }
+
+        public void AddToggle(string section, string key, bool defaultValue, string label, string description, int order)
+        {
+            Add(section, key, defaultValue, label, description, order);
+        }
+
+        public void AddKeybind(string section, string key, KeyboardShortcut defaultValue, string label, string description, int order)
+        {
+            Add(section, key, defaultValue, label, description, order);
+        }
+
+        public void AddText(string section, string key, string defaultValue, string label, string description, int order)
+        {
+            Add(section, key, defaultValue, label, description, order);
+        }
+
+        private void Add<T>(string section, string key, T defaultValue, string label, string description, int order)
+        {
+            var entry = _config.Bind(section, key, defaultValue, new ConfigDescription(description ?? ""));
+            _all.Add(new Gk2Setting(section, key, label, description, order, entry));
+        }
+    }
+}
