@@ -243,6 +243,8 @@ namespace GK2Host
             foreach (var z in World.zones) foreach (var o in z.Orders) Print("order " + o.what + " -> " + o.Target);
             foreach (var d in World.drops) Print("drop " + d.id + " x" + d.count + " at " + P(d.at));
             Print("bag: " + MainGame.PlayerData.Inventory + "; belt: " + MainGame.PlayerData.toolBeltInventory);
+            var pointer = BuildController.Instance.IsBuildModeActive ? BuildController.Instance.Pointer.Current : null;
+            Print("build mode: " + (pointer == null ? "off" : pointer.GetType().Name + (pointer is WgoBuildPointer ? " " + ((WgoBuildPointer)pointer).Def.wgoId : "")));
             if (MainGame.PlayerData.res.Count > 0) Print("player: " + string.Join(", ", MainGame.PlayerData.res.Select(kv => kv.Key + "=" + kv.Value)));
         }
 

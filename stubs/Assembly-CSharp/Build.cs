@@ -115,7 +115,7 @@ public class WgoBuildPointer : BuildPointerObject
 
     public Wgo Target { get { return target; } }
     internal bool ShownAsActive { get { return shownAsActive; } }
-    internal BuildingDef Def { get { return buildingDef; } }
+    public BuildingDef Def { get { return buildingDef; } }
     internal Vector3 Pos { get { return pos; } }
     internal int Rotation { get { return rotation; } }
 
@@ -319,7 +319,7 @@ public class BuildPointer
     private Vector3 pos;
 
     private BuildPointerObject PointerObject { get { return pointerObject; } }
-    internal BuildPointerObject Current { get { return pointerObject; } }
+    public BuildPointerObject Current { get { return pointerObject; } }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Enable(BuildData data, List<NeedItemData> needs, Vector3 position, List<Inventory> inventories)
@@ -392,7 +392,7 @@ public class BuildController : MonoBehaviour
     public static BuildController Instance { get { return cachedInstance; } }
     public BuildLayout BuildLayout { get { return buildLayout; } }
     public bool IsBuildModeActive { get { return active; } }
-    internal BuildPointer Pointer { get { return buildPointer; } }
+    public BuildPointer Pointer { get { return buildPointer; } }
 
     private void Awake() { cachedInstance = this; }
 

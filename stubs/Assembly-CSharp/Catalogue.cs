@@ -200,6 +200,7 @@ public class GameBalance
             b.buildingMode = BuildingDef.BuildingMode.ALWAYS;
         }
         g.wgoDefs["mf_sawmill"].hardCell = "conveyor_start";
+        g.wgoDefs["mf_sawmill"].rotatable = false;
         g.buildableWgos["mf_kiln"].unlocked = false;
         g.crafts["plank"] = new CraftDefBase("plank", 4, new OutputItems(C("plank", 2)), N("wood", 1));
         g.crafts["brick"] = new CraftDefBase("brick", 6, new OutputItems(C("stone", 1)), N("clay", 2));

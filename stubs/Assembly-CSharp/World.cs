@@ -352,7 +352,16 @@ public class WorldData
     {
         (scene ?? gameSceneDataList[0]).wgoDataList.Add(data);
         SaveFixContext.AssignWorldZoneLive(scene ?? gameSceneDataList[0], data);
-        if (!data.isTempObject) Wgo.Spawn(data);
+        if (data.isTempObject) return;
+        Wgo.Spawn(data);
+        // A machine comes with its own start belt beside it, which can't be taken away.
+        var def = data.Definition;
+        var machine = data as ConveyorWgoData;
+        if (def == null || def.hardCell == null || machine == null) return;
+        var cell = new ConveyorWgoData(def.hardCell) { Position = data.Position + new Vector3(def.size.x / 2f + 0.5f, 0f, 0f) };
+        cell.SetGameRes("conveyor_build_is_not_removable", 1);
+        machine.HardConnectedWGOs.Add(cell.UniqueId);
+        AddWgoData(cell, scene);
     }
 
     public void RemoveWgoDataFromGameScene(WgoData data, bool destroyView)

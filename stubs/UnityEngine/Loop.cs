@@ -25,6 +25,7 @@ namespace UnityEngine
     {
         public static void Step(float seconds = 1f / 60f)
         {
+            Object.DestroyPending();
             Time.Advance(seconds);
             Input.BeginFrame();
             foreach (MonoBehaviour mb in Registry.Behaviours())
@@ -43,6 +44,7 @@ namespace UnityEngine
                 }
             }
             GuiPasses();
+            Object.DestroyPending();
             Input.EndFrame();
         }
 
@@ -446,7 +448,7 @@ namespace UnityEngine.SceneManagement
             {
                 if (o is GameObject go && go && go.transform.parent == null && !go.dontDestroyOnLoad)
                 {
-                    Object.Destroy(go);
+                    Object.DestroyImmediate(go);
                 }
             }
             active = new Scene(sceneName);

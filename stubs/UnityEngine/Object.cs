@@ -56,18 +56,40 @@ namespace UnityEngine
             get { return !destroyed; }
         }
 
+        // Like Unity, the object lives on until the end of the frame (or, between frames, until
+        // the next one starts); only then is it destroyed.
         public static void Destroy(Object obj)
+        {
+            if (obj == null || Pending.Contains(obj))
+            {
+                return;
+            }
+            Pending.Add(obj);
+        }
+
+        public static void DestroyImmediate(Object obj)
         {
             if (obj == null)
             {
                 return;
             }
+            Pending.Remove(obj);
             obj.DestroyObject();
         }
 
-        public static void DestroyImmediate(Object obj)
+        private static readonly List<Object> Pending = new List<Object>();
+
+        internal static void DestroyPending()
         {
-            Destroy(obj);
+            while (Pending.Count > 0)
+            {
+                var obj = Pending[0];
+                Pending.RemoveAt(0);
+                if (obj != null)
+                {
+                    obj.DestroyObject();
+                }
+            }
         }
 
         internal virtual void DestroyObject()
