@@ -501,6 +501,7 @@ public class BuildManager : LazySingleton<BuildManager>
     private bool FormBuildData(Wgo desk)
     {
         if (desk == null || desk.Data == null) return false;
+        currentBuildDesk = desk;
         buildDataList = new List<BuildData> { BuildData.GetDataForRemove() };
         foreach (var b in GameBalance.Me.buildingDefs)
             if (b.unlocked && b.buildsIn.Contains(desk.Data.id)) buildDataList.Add(BuildData.GetDataForBuild(b));

@@ -151,6 +151,9 @@ public class GameBalance
         g.Build("furnace_2_place", "builder_desk", N("stone", 4), N("iron", 2));
         g.Removal("furnace_2_place", C("stone", 4), C("iron", 2));
         g.Removal("furnace_2", C("stone", 3));
+        g.Obj("furnace_3_place", 2f, 1f);
+        var f3 = g.Obj("furnace_3", 2f, 1f, 4); f3.fuelOnly = true; f3.crafts = true;
+        g.Build("furnace_3_place", "builder_desk", N("stone", 6), N("iron", 4)).unlocked = false;
         var wb = g.Obj("workbench", 2f, 1f); wb.crafts = true;
         wb.attachedWorkbenchExtensionIds.Add("workbench_vise");
         g.Build("workbench", "builder_desk", N("wood", 4));
