@@ -100,12 +100,13 @@ namespace GK2Host
         {
             var words = new List<string>();
             var sb = new StringBuilder();
-            bool quoted = false;
+            bool quoted = false, word = false;
             foreach (char c in line + " ")
             {
-                if (c == '"') { quoted = !quoted; continue; }
-                if (c == ' ' && !quoted) { if (sb.Length > 0) words.Add(sb.ToString()); sb.Clear(); continue; }
+                if (c == '"') { quoted = !quoted; word = true; continue; }
+                if (c == ' ' && !quoted) { if (word) words.Add(sb.ToString()); sb.Clear(); word = false; continue; }
                 sb.Append(c);
+                word = true;
             }
             return words;
         }
@@ -233,6 +234,8 @@ namespace GK2Host
                 var chest = (d as ConveyorWgoData)?.ConveyorComponent as ConveyorChestComponent;
                 if (chest != null && chest.SlotsData.Any(x => x.slotItemId != null))
                     s += " filters: " + string.Join(", ", chest.SlotsData.Where(x => x.slotItemId != null).Select(x => x.slotPosDirection + "=" + x.slotItemId));
+                var node = v != null && d.Definition != null && d.Definition.node != null ? v.transform.Find(d.Definition.node) : null;
+                if (node != null) s += " " + node.name + " at " + P(node.position) + (node.gameObject.activeSelf ? "" : " hidden");
                 if (d.Worker != null) s += " worker " + d.Worker.UniqueId;
                 var z = d as ZombieWgoData;
                 if (z != null) s += " " + z.ZombieType + (z.AttachedWgoData != null ? " at " + z.AttachedWgoData.id : "") + (z.CaretakerTarget != null && !z.CaretakerTarget.IsEmpty ? " target " + z.CaretakerTarget : "");

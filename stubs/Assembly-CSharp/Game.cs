@@ -52,6 +52,8 @@ public class MainGame : MonoBehaviour
         SGuid.Restart();
         var world = new WorldData();
         foreach (var z in GameBalance.Me.zoneDefs) world.zones.Add(new WorldZoneData(z.id));
+        foreach (var spot in new[] { "clay_zombie_", "sand_zombie_", "mine_zombie_", "sawmill_zombie_" })
+            for (int i = 1; i <= 3; i++) world.gdPointsData.points.Add(spot + i);
         save = new GameSave { worldData = world };
         slot = new SaveSlotData { slotName = slotName };
         PlayerController = new PlayerController { PlayerData = new PlayerData() };
