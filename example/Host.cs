@@ -52,7 +52,7 @@ namespace GK2Host
         {
             string asm;
             if (!Optional.TryGetValue(name, out asm)) throw new ArgumentException("unknown mod " + name + "; known: " + string.Join(", ", Optional.Keys));
-            LoadPlugins(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, asm + ".dll")));
+            LoadPlugins(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "mods", asm + ".dll")));
         }
 
         // Every [BepInPlugin] type of the assembly on the plug-in manager's object, as BepInEx does.
