@@ -100,5 +100,18 @@ namespace GK2MoveBuilding.Tests
             Assert.Equal("Kept", Blueprint.Decode(log.Split("clipboard: ")[1].Trim(), out string error).Name);
             Assert.Empty(Directory.GetFiles(Blueprint.Folder));
         }
+
+        // A turned blueprint: offsets turn a quarter clockwise seen from above per turn, and a
+        // chest slot's side walks Up, Right, Down, Left; a side it doesn't know stays.
+        [Fact]
+        public void TurnedBlueprintOffsetsAndSides()
+        {
+            var v = new UnityEngine.Vector3(1f, 0f, 2f);
+            Assert.Equal(new[] { "(1.00, 0.00, 2.00)", "(2.00, 0.00, -1.00)", "(-1.00, 0.00, -2.00)", "(-2.00, 0.00, 1.00)", "(1.00, 0.00, 2.00)" },
+                Enumerable.Range(0, 5).Select(n => BpPaste.Turn(v, n).ToString()));
+            Assert.Equal(new[] { "Up", "Right", "Down", "Left" }, Enumerable.Range(0, 4).Select(n => BpPaste.TurnSide("Up", n)));
+            Assert.Equal("Up", BpPaste.TurnSide("Left", 1));
+            Assert.Equal("Middle", BpPaste.TurnSide("Middle", 2));
+        }
     }
 }
