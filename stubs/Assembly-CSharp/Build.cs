@@ -12,14 +12,14 @@ using UnityEngine;
 
 public static class CameraSystem
 {
-    public const float PixelsPerCell = 40f;
+    internal const float PixelsPerCell = 40f;
 
     public static Vector3 WorldToScreenPoint(Vector3 w)
     {
         return new Vector3(Screen.width / 2f + w.x * PixelsPerCell, Screen.height / 2f + w.z * PixelsPerCell, 0f);
     }
 
-    public static Vector3 ScreenToWorldPoint(Vector3 s)
+    internal static Vector3 ScreenToWorldPoint(Vector3 s)
     {
         return new Vector3((s.x - Screen.width / 2f) / PixelsPerCell, 0f, (s.y - Screen.height / 2f) / PixelsPerCell);
     }
@@ -27,7 +27,7 @@ public static class CameraSystem
 
 public class CameraController : MonoBehaviour
 {
-    public static CameraController Instance { get; private set; }
+    internal static CameraController Instance { get; private set; }
     public Transform Target { get; private set; }
 
     private void Awake() { Instance = this; }
@@ -41,7 +41,7 @@ public enum CursorType { Default, Build, MoveBuilding }
 public static class CursorController
 {
     internal static readonly List<CursorType> Stack = new List<CursorType>();
-    public static void Add(CursorType t) { Stack.Add(t); }
+    internal static void Add(CursorType t) { Stack.Add(t); }
     public static void RemoveAllWithType(CursorType t) { Stack.RemoveAll(x => x == t); }
 }
 
@@ -450,7 +450,7 @@ public class BuildController : MonoBehaviour
         return buildPointer.Current.TryDoBuildAction();
     }
 
-    public void Leave()
+    internal void Leave()
     {
         DisableBuildMode();
         if (BuildManager.Instance != null) BuildManager.Instance.Disable();

@@ -23,7 +23,7 @@ public class BuildingDef
     public List<LazyExpression> expressionAfterBuilding = new List<LazyExpression>();
     public BuildAreaChoosingType chooseCustomBuildAreaType;
     public string customBuildAreaId;
-    public bool unlocked = true;
+    internal bool unlocked = true;
 }
 
 public class BuildData
@@ -31,7 +31,7 @@ public class BuildData
     private BuildData(BuildingDef def) { Definition = def; }
 
     public BuildingDef Definition { get; private set; }
-    public bool IsRemove { get { return Definition == null; } }
+    internal bool IsRemove { get { return Definition == null; } }
     public string WgoId { get { return Definition != null ? Definition.wgoId : null; } }
     public List<NeedItemData> NeedItems { get { return Definition != null ? Definition.needs.Select(n => new NeedItemData(n.id, n.count)).ToList() : new List<NeedItemData>(); } }
 
@@ -47,12 +47,12 @@ public class GameBalance
     public Dictionary<string, BuildingDef> removableWgos = new Dictionary<string, BuildingDef>();
     public List<BuildingDef> buildingDefs = new List<BuildingDef>();
     public Dictionary<string, WGODef> conveyorWgosCache = new Dictionary<string, WGODef>();
-    public readonly Dictionary<string, WGODef> wgoDefs = new Dictionary<string, WGODef>();
-    public readonly Dictionary<string, ItemDef> itemDefs = new Dictionary<string, ItemDef>();
-    public readonly Dictionary<string, CraftDefBase> crafts = new Dictionary<string, CraftDefBase>();
-    public readonly List<WorldZoneDef> zoneDefs = new List<WorldZoneDef>();
+    internal readonly Dictionary<string, WGODef> wgoDefs = new Dictionary<string, WGODef>();
+    internal readonly Dictionary<string, ItemDef> itemDefs = new Dictionary<string, ItemDef>();
+    internal readonly Dictionary<string, CraftDefBase> crafts = new Dictionary<string, CraftDefBase>();
+    internal readonly List<WorldZoneDef> zoneDefs = new List<WorldZoneDef>();
 
-    public T GetDef<T>(string id) where T : class
+    internal T GetDef<T>(string id) where T : class
     {
         if (id == null) return null;
         if (typeof(T) == typeof(WGODef)) { WGODef d; return wgoDefs.TryGetValue(id, out d) ? d as T : null; }
@@ -60,13 +60,13 @@ public class GameBalance
         return null;
     }
 
-    public ItemDef GetItemDef(string id)
+    internal ItemDef GetItemDef(string id)
     {
         ItemDef d;
         return itemDefs.TryGetValue(id, out d) ? d : new ItemDef { id = id };
     }
 
-    public CraftDefBase GetCraft(string id) { CraftDefBase c; return id != null && crafts.TryGetValue(id, out c) ? c : null; }
+    internal CraftDefBase GetCraft(string id) { CraftDefBase c; return id != null && crafts.TryGetValue(id, out c) ? c : null; }
 
     public bool IsWorkbenchExtensionId(string id)
     {
@@ -111,7 +111,7 @@ public class GameBalance
     private static NeedItemData N(string id, int n) { return new NeedItemData(id, n); }
     private static ItemCount C(string id, int n) { return new ItemCount(id, n); }
 
-    public static GameBalance Standard()
+    internal static GameBalance Standard()
     {
         var g = new GameBalance();
         foreach (var id in new[] { "wood", "stone", "iron", "plank", "nail", "clay", "flower" }) g.Item(id, ItemType.Resource);
@@ -143,16 +143,16 @@ public class GameBalance
         g.Build("chest_2_place", "builder_desk", N("wood", 3), N("iron", 1));
         g.Removal("chest_2_place", C("wood", 3), C("iron", 1));
         g.Removal("chest_2", C("wood", 2));
-        var f1 = g.Obj("furnace_1", 2f, 1f, 2); f1.fuelOnly = true; f1.crafts = true;
+        var f1 = g.Obj("furnace_1", 2f, 1f, 2); f1.crafts = true;
         g.Build("furnace_1", "builder_desk", N("stone", 3));
         g.Removal("furnace_1", C("stone", 2));
         g.Obj("furnace_2_place", 2f, 1f);
-        var f2 = g.Obj("furnace_2", 2f, 1f, 3); f2.fuelOnly = true; f2.crafts = true;
+        var f2 = g.Obj("furnace_2", 2f, 1f, 3); f2.crafts = true;
         g.Build("furnace_2_place", "builder_desk", N("stone", 4), N("iron", 2));
         g.Removal("furnace_2_place", C("stone", 4), C("iron", 2));
         g.Removal("furnace_2", C("stone", 3));
         g.Obj("furnace_3_place", 2f, 1f);
-        var f3 = g.Obj("furnace_3", 2f, 1f, 4); f3.fuelOnly = true; f3.crafts = true;
+        var f3 = g.Obj("furnace_3", 2f, 1f, 4); f3.crafts = true;
         g.Build("furnace_3_place", "builder_desk", N("stone", 6), N("iron", 4)).unlocked = false;
         var wb = g.Obj("workbench", 2f, 1f); wb.crafts = true;
         wb.attachedWorkbenchExtensionIds.Add("workbench_vise");

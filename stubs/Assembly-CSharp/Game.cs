@@ -98,7 +98,7 @@ public class MainGame : MonoBehaviour
     private void Update() { LazyInput.Poll(); }
 }
 
-public class LocalText
+internal class LocalText
 {
     public static readonly Dictionary<string, string[]> Table = new Dictionary<string, string[]>
     {
@@ -186,16 +186,13 @@ namespace LazyBearTechnology
         private bool active = true;
         private readonly HashSet<GameKey> waiting = new HashSet<GameKey>();
         private readonly List<GameKey> padPresses = new List<GameKey>();
-        private readonly HashSet<GameKey> padHeld = new HashSet<GameKey>();
 
         public static bool IsGamepadActive { get; set; }
         public static ControllerIconLibrary ControllerIconLibrary { get; } = new ControllerIconLibrary();
         public static GameBindings GameBindings { get; } = GameBindings.Default();
 
-        // For the host: a gamepad action pressed (down for one frame), held, or the stick.
+        // For the host: a gamepad action pressed (down for one frame).
         public static void PressPad(GameKey key) { instance.padPresses.Add(key); IsGamepadActive = true; }
-        public static void HoldPad(GameKey key, bool held) { if (held) instance.padHeld.Add(key); else instance.padHeld.Remove(key); }
-        public static void SetPadDirection(Vector2 d) { instance.direction = d; }
 
         internal static void Poll()
         {
@@ -212,13 +209,12 @@ namespace LazyBearTechnology
                 if (Input.GetKeyDown(b.keyCode) && !i.pressedKeys.Contains(b.gameKey)) i.pressedKeys.Add(b.gameKey);
             }
             foreach (var k in i.padPresses) { i.pressedKeys.Add(k); i.holdedKeys.Add(k); }
-            foreach (var k in i.padHeld) if (!i.holdedKeys.Contains(k)) i.holdedKeys.Add(k);
             i.padPresses.Clear();
         }
 
         private static bool Held(GameKey k)
         {
-            return instance.padHeld.Contains(k) || GameBindings.keyBindings.Any(b => b.gameKey == k && Input.GetKey(b.keyCode));
+            return GameBindings.keyBindings.Any(b => b.gameKey == k && Input.GetKey(b.keyCode));
         }
 
         public static bool GetKeyDown(GameKey key) { return instance.pressedKeys.Contains(key); }
@@ -235,14 +231,12 @@ namespace LazyBearTechnology
 
 public class Enumeration
 {
-    public Enumeration(int id, string name)
+    protected Enumeration(int id, string name)
     {
-        Id = id;
         Name = name;
     }
 
-    public int Id { get; private set; }
-    public string Name { get; private set; }
+    internal string Name { get; private set; }
 
     public static T GetByStaticFieldName<T>(string name) where T : Enumeration
     {
@@ -345,23 +339,21 @@ public class GameBindings
     }
 }
 
-// A* Pathfinding's graph updates: the game's nav graph is rescanned where something changed.
+// A* Pathfinding's graph updates: asked for where something changed; there is no nav graph here to rescan.
 public class AstarPath
 {
     public static AstarPath active;
-    public readonly List<Bounds> updated = new List<Bounds>();
 
-    public void UpdateGraphs(Pathfinding.GraphUpdateObject o) { updated.Add(o.bounds); }
+    public void UpdateGraphs(Pathfinding.GraphUpdateObject o) { }
 }
 
 namespace Pathfinding
 {
     public class GraphUpdateObject
     {
-        public Bounds bounds;
         public bool updatePhysics;
 
-        public GraphUpdateObject(Bounds b) { bounds = b; }
+        public GraphUpdateObject(Bounds b) { }
     }
 }
 
@@ -385,7 +377,7 @@ namespace Rewired
 
     public class ControllerMap
     {
-        public ControllerType controllerType;
+        internal ControllerType controllerType;
         public bool enabled = true;
     }
 
@@ -400,17 +392,17 @@ namespace Rewired
 
         public ControllerHelper controllers { get; }
 
-        public Player() { controllers = new ControllerHelper(this); }
+        internal Player() { controllers = new ControllerHelper(this); }
 
         public class ControllerHelper
         {
-            public ControllerHelper(Player p) { maps = new MapHelper(p); }
+            internal ControllerHelper(Player p) { maps = new MapHelper(p); }
             public MapHelper maps { get; }
 
             public class MapHelper
             {
                 private readonly Player player;
-                public MapHelper(Player p) { player = p; }
+                internal MapHelper(Player p) { player = p; }
                 public IEnumerable<ControllerMap> GetAllMaps(ControllerType type) { return player.maps.Where(m => m.controllerType == type).ToList(); }
             }
         }

@@ -11,7 +11,7 @@ public class ItemDef
     public string id;
     public ItemType type;
     public bool isFuel;
-    public bool undestroyable;
+    internal bool undestroyable;
 
     // The inventory's Destroy asks this; rusty starting tools can't be destroyed.
     public bool CanNotBeDestroyed { get { return undestroyable; } }
@@ -22,7 +22,7 @@ public class Item
     public static readonly Item Empty = new Item(null, 0);
 
     public string id;
-    public int value;
+    internal int value;
     private readonly List<Item> inventory;
 
     public Item(string id, int count)
@@ -55,8 +55,8 @@ public class Item
 
 public class ItemCount
 {
-    public string id;
-    public int count;
+    internal string id;
+    internal int count;
 
     public ItemCount(string id, int count)
     {
@@ -86,13 +86,11 @@ public class NeedItemData
 // An inventory: stacks of items, one stack per id, at most Room stacks.
 public class Inventory
 {
-    public readonly string name;
-    public int Room;
+    internal int Room;
     private readonly Item data;
 
-    public Inventory(string name, int room)
+    internal Inventory(string name, int room)
     {
-        this.name = name;
         Room = room;
         data = new Item(new List<Item>());
     }
@@ -100,7 +98,7 @@ public class Inventory
     public Item Data { get { return data; } }
     public List<Item> Items { get { return data.Inventory; } }
 
-    public int CountOf(string id) { return Items.Where(i => i != null && i.id == id).Sum(i => i.value); }
+    internal int CountOf(string id) { return Items.Where(i => i != null && i.id == id).Sum(i => i.value); }
 
     public bool CanAddItemToInventory(string id, int count)
     {
@@ -131,7 +129,7 @@ public class Inventory
     }
 
     // Takes count items of an id; false (and nothing taken) when there are not enough.
-    public bool Take(string id, int count)
+    internal bool Take(string id, int count)
     {
         if (CountOf(id) < count) return false;
         foreach (var stack in Items.Where(i => i != null && i.id == id).ToList())
@@ -153,7 +151,7 @@ public class Inventory
 // Several inventories counted as one: the player's bag (and belt) plus a desk's stores.
 public class MultiInventory
 {
-    public readonly List<Inventory> all = new List<Inventory>();
+    internal readonly List<Inventory> all = new List<Inventory>();
 
     public MultiInventory(PlayerData player, bool withBelt)
     {
@@ -164,7 +162,7 @@ public class MultiInventory
 
     public void Add(Inventory inv) { if (inv != null && !all.Contains(inv)) all.Add(inv); }
 
-    public int CountOf(string id) { return all.Sum(i => i.CountOf(id)); }
+    internal int CountOf(string id) { return all.Sum(i => i.CountOf(id)); }
 
     public bool HasItemsById(List<NeedItemData> needs, int multiplier, object exclude)
     {
@@ -172,7 +170,7 @@ public class MultiInventory
     }
 
     // Takes the needs from the inventories in order: the bag first, then the stores.
-    public bool Take(List<NeedItemData> needs)
+    internal bool Take(List<NeedItemData> needs)
     {
         if (!HasItemsById(needs, 1, null)) return false;
         foreach (var n in needs)
@@ -201,9 +199,9 @@ public class OutputItems
 
 public class CraftDefBase
 {
-    public string id;
-    public int ticks;
-    public List<NeedItemData> needs = new List<NeedItemData>();
+    internal string id;
+    internal int ticks;
+    internal List<NeedItemData> needs = new List<NeedItemData>();
     private OutputItems outputItems;
 
     public CraftDefBase(string id, int ticks, OutputItems output, params NeedItemData[] needs)
@@ -247,7 +245,6 @@ public class CraftElementBase
 
     // Loads what the craft takes in (the host's `craft` puts the input in at once).
     public void Load(IEnumerable<Item> input) { craftInput.AddRange(input); }
-    public void Work(int ticks) { progress = Math.Min(def.ticks, progress + ticks); }
 }
 
 public class CraftComponent

@@ -10,15 +10,15 @@ using UnityEngine;
 
 public class WgoPart
 {
-    public WgoPart(WgoPartData data) { WgoPartData = data; }
+    internal WgoPart(WgoPartData data) { WgoPartData = data; }
     public WgoPartData WgoPartData { get; private set; }
 }
 
 public class Wgo : MonoBehaviour
 {
-    public const int Layer = 8;
-    public const int AreaLayer = 19;
-    public const int DecorLayer = 17;
+    internal const int Layer = 8;
+    internal const int AreaLayer = 19;
+    internal const int DecorLayer = 17;
 
     private WgoData data;
     internal int widgetsDrawn;
@@ -29,7 +29,7 @@ public class Wgo : MonoBehaviour
     public WgoPart MainWgoPart { get { return data != null && data.MainWgoPartData != null ? new WgoPart(data.MainWgoPartData) : null; } }
 
     // The footprint in cells, turned with the rotation.
-    public static Vector2 Footprint(WGODef def, int rotation)
+    internal static Vector2 Footprint(WGODef def, int rotation)
     {
         var s = def != null ? def.size : new Vector2(1f, 1f);
         return rotation % 2 == 1 ? new Vector2(s.y, s.x) : s;
@@ -172,7 +172,7 @@ public class GameScene
 // The reach of a workbench: extensions within it link to the workbench.
 public static class SpecialPhysicsCastUtils
 {
-    public const float Reach = 3f;
+    internal const float Reach = 3f;
 
     public static bool TryGetWgosIntersectedByBuffCollider(Wgo view, bool asWorkbench, out HashSet<Wgo> found)
     {
@@ -217,7 +217,7 @@ public class ModuleSlotArea : MonoBehaviour { }
 
 public class PreSetModuleBuildView
 {
-    public Bounds bounds;
+    internal Bounds bounds;
     public bool IsFullyInsideIn(Bounds b)
     {
         return b.min.x <= bounds.min.x && b.min.z <= bounds.min.z && b.max.x >= bounds.max.x && b.max.z >= bounds.max.z;

@@ -120,7 +120,7 @@ public class UIBuildingWindow : MonoBehaviour
     }
 }
 
-public static class GameSprites
+internal static class GameSprites
 {
     private static readonly Dictionary<string, Sprite> Loaded = new Dictionary<string, Sprite>();
 
@@ -153,7 +153,7 @@ public class UICraftItemCellData
     }
 }
 
-public class StationWindowData
+internal class StationWindowData
 {
     public Wgo wgo;
 }

@@ -46,38 +46,37 @@ public class ObjectLinkedToDefinition<T> where T : class
 
 public class WGODef
 {
-    public string id;
+    internal string id;
     public string wgoGroup = "";
     public List<string> attachedWorkbenchExtensionIds = new List<string>();
-    public Vector2 size = new Vector2(1f, 1f);
-    public int slots;
-    public bool fuelOnly;
-    public bool rotatable = true;
-    public bool crafts;
-    public bool conveyor;
-    public bool zombie;
+    internal Vector2 size = new Vector2(1f, 1f);
+    internal int slots;
+    internal bool rotatable = true;
+    internal bool crafts;
+    internal bool conveyor;
+    internal bool zombie;
     public string node;            // a child node of the view (a garden's scarecrow)
-    public Vector3 nodeAt;
-    public string hardCell;        // a machine's own start belt, placed beside it
+    internal Vector3 nodeAt;
+    internal string hardCell;      // a machine's own start belt, placed beside it
 }
 
 public class WorldZoneDef
 {
-    public string id;
+    internal string id;
     public string builderId;
     public Rect area;
 }
 
 public class DockPointData
 {
-    public SGuid occupiedBy;
+    internal SGuid occupiedBy;
     public void UnOccupy() { occupiedBy = null; }
 }
 
 public class WgoPartData
 {
     public int rotationIndex;
-    public readonly List<DockPointData> dockPoints = new List<DockPointData> { new DockPointData() };
+    internal readonly List<DockPointData> dockPoints = new List<DockPointData> { new DockPointData() };
 
     public DockPointData GetOccupiedDockPointBy(SGuid who)
     {
@@ -92,7 +91,6 @@ public class GameResStr
 
     public bool Has(string key) { return values.ContainsKey(key); }
     public string Get(string key, string fallback) { string v; return values.TryGetValue(key, out v) ? v : fallback; }
-    public void Set(string key, string value) { values[key] = value; }
     public void Remove(string key) { values.Remove(key); }
 }
 
@@ -105,8 +103,6 @@ public class WgoData : ObjectLinkedToDefinition<WGODef>
     private readonly List<SGuid> extensions = new List<SGuid>();
     private readonly List<SGuid> parents = new List<SGuid>();
     internal WgoData worker;
-
-    public WgoData() { }
 
     public WgoData(string id)
     {
@@ -172,7 +168,7 @@ public enum ZombieType { Free, AttachedToWork, GoHome }
 
 public class MovementComponent
 {
-    public bool moving;
+    internal bool moving;
     public void ForceStop() { moving = false; }
 }
 
@@ -189,7 +185,7 @@ public class ZombieWgoData : WgoData
     private readonly MovementComponent movement = new MovementComponent();
     internal readonly List<string> events = new List<string>();
 
-    public ZombieWgoData(string id) : base(id) { }
+    internal ZombieWgoData(string id) : base(id) { }
 
     public WgoData AttachedWgoData { get { return attachedWgoData; } }
     public ZombieType ZombieType { get { return zombieType; } }
@@ -198,7 +194,6 @@ public class ZombieWgoData : WgoData
     public GameResStr GameResStr { get { return resStr; } }
     public MovementComponent MovementComponent { get { return movement; } }
     public SGuid CaretakerTarget { get { return caretakerCurrentTargetUniqueId; } set { caretakerCurrentTargetUniqueId = value; } }
-    public Inventory PorterInventory { get { return porterInventory; } }
 
     public void FireEvent(string name) { events.Add(name); }
     public void SetDefaultAnimState() { movement.moving = false; }
@@ -242,7 +237,7 @@ public class ZombieWgoData : WgoData
 // A factory piece: belts, chests with slot filters and machines.
 public class ConveyorWgoData : WgoData
 {
-    public ConveyorWgoData(string id) : base(id)
+    internal ConveyorWgoData(string id) : base(id)
     {
         ConveyorComponent = id.Contains("chest") ? new ConveyorChestComponent() : new ConveyorComponent();
     }
@@ -291,7 +286,7 @@ public class WorldZoneData : ObjectLinkedToDefinition<WorldZoneDef>
     private List<OrderBase> orders = new List<OrderBase>();
     internal readonly List<WgoData> members = new List<WgoData>();
 
-    public WorldZoneData(string id) { this.id = id; }
+    internal WorldZoneData(string id) { this.id = id; }
 
     public List<OrderBase> Orders { get { return orders; } }
 
@@ -305,7 +300,7 @@ public class WorldZoneData : ObjectLinkedToDefinition<WorldZoneDef>
 
 public class WorldZone
 {
-    public WorldZone(WorldZoneData data) { Data = data; }
+    internal WorldZone(WorldZoneData data) { Data = data; }
 
     public WorldZoneData Data { get; private set; }
 
@@ -317,13 +312,13 @@ public class WorldZone
 
 public class GameSceneData
 {
-    public string id;
+    internal string id;
     public List<WgoData> wgoDataList = new List<WgoData>();
 }
 
 public class GdPointsData
 {
-    public readonly HashSet<string> points = new HashSet<string>();
+    internal readonly HashSet<string> points = new HashSet<string>();
     public object GetGDPointDataById(string id) { return points.Contains(id) ? id : null; }
 }
 
@@ -387,7 +382,7 @@ public class WorldData
         Wgo.Spawn(data);
     }
 
-    public void Drop(Vector3 at, string id, int count)
+    internal void Drop(Vector3 at, string id, int count)
     {
         var d = drops.FirstOrDefault(x => x.id == id && (x.at - at).sqrMagnitude < 0.01f);
         if (d != null) d.count += count;
@@ -451,11 +446,9 @@ public enum TakenControlType { None, BuildMode, Window }
 public class PlayerController
 {
     public PlayerData PlayerData { get; internal set; }
-    public TakenControlType Taken { get; private set; }
 
     public void SetControlTakenType(TakenControlType type, bool release)
     {
-        Taken = release ? TakenControlType.None : type;
     }
 }
 
@@ -475,9 +468,9 @@ namespace LazyBearTechnology
 {
     public class LazyExpression
     {
-        public readonly string text;
+        internal readonly string text;
 
-        public LazyExpression(string text) { this.text = text; }
+        internal LazyExpression(string text) { this.text = text; }
 
         public bool EvaluateBool(WgoData data)
         {

@@ -1,5 +1,5 @@
-// Stands in for BepInEx's [BepInPlugin] and [BepInDependency] attributes. Here they only carry
-// their values: the host program and BaseUnityPlugin read them.
+// Stands in for BepInEx's [BepInPlugin] and [BepInDependency] attributes. Here [BepInPlugin] only
+// carries its values, which the host program and BaseUnityPlugin read; [BepInDependency] only marks.
 using System;
 
 namespace BepInEx
@@ -8,7 +8,7 @@ namespace BepInEx
     public sealed class BepInPlugin : Attribute
     {
         public string GUID { get; }
-        public string Name { get; }
+        internal string Name { get; }
         public Version Version { get; }
 
         public BepInPlugin(string guid, string name, string version)
@@ -28,13 +28,8 @@ namespace BepInEx
             SoftDependency = 2,
         }
 
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-
         public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency)
         {
-            DependencyGUID = guid;
-            Flags = flags;
         }
     }
 }

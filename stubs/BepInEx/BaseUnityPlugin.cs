@@ -1,6 +1,6 @@
 // Stands in for BepInEx's BaseUnityPlugin and PluginInfo. Here a plug-in's constructor reads its
-// [BepInPlugin] attribute and gets its PluginInfo, its own config file under Paths.ConfigPath and a
-// log source named after it, the way BepInEx sets a plug-in up before Awake.
+// [BepInPlugin] attribute, fills in its PluginInfo, and gets its own config file under
+// Paths.ConfigPath and a log source named after it, the way BepInEx sets a plug-in up before Awake.
 using System;
 using System.IO;
 using System.Reflection;
@@ -12,7 +12,6 @@ namespace BepInEx
 {
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
     {
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
 
@@ -24,17 +23,9 @@ namespace BepInEx
                 throw new InvalidOperationException("Plugin type " + GetType().FullName + " has no [BepInPlugin] attribute");
             }
             // The host's loader may have listed the plug-in already; that record is kept.
-            if (Chainloader.PluginInfos.TryGetValue(metadata.GUID, out var info))
+            if (Chainloader.PluginInfos.TryGetValue(metadata.GUID, out var info) && info.Instance == null)
             {
-                if (info.Instance == null)
-                {
-                    info.Instance = this;
-                }
-                Info = info;
-            }
-            else
-            {
-                Info = new PluginInfo { Instance = this, Metadata = metadata, Location = GetType().Assembly.Location };
+                info.Instance = this;
             }
             Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);

@@ -1,7 +1,7 @@
-// Stands in for BepInEx's ConfigDefinition, ConfigDescription, AcceptableValueBase and
-// SettingChangedEventArgs. Here a definition is a (section, key) pair with value equality, so a
-// fresh one finds the same entry or orphaned value; a description carries its text, an optional
-// value range and free tags (such as a Configuration Manager attributes object).
+// Stands in for BepInEx's ConfigDefinition, ConfigDescription and AcceptableValueBase. Here a
+// definition is a (section, key) pair with value equality, so a fresh one finds the same entry or
+// orphaned value; a description carries its text, an optional value range and free tags (such as
+// a Configuration Manager attributes object).
 using System;
 
 namespace BepInEx.Configuration
@@ -42,9 +42,9 @@ namespace BepInEx.Configuration
 
     public class ConfigDescription
     {
-        public static ConfigDescription Empty { get; } = new ConfigDescription("");
+        internal static ConfigDescription Empty { get; } = new ConfigDescription("");
 
-        public string Description { get; }
+        internal string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
         public object[] Tags { get; }
 
@@ -58,25 +58,5 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
-        public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
-        public abstract string ToDescriptionString();
-    }
-
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting)
-        {
-            ChangedSetting = changedSetting;
-        }
     }
 }

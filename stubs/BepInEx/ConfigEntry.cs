@@ -1,6 +1,6 @@
 // Stands in for BepInEx's ConfigEntryBase and ConfigEntry<T>. Here an entry holds one typed value
-// of a ConfigFile; setting a different value raises the entry's and the file's SettingChanged and
-// saves the file when the file asks for it. ValueText turns values into the file's text and back.
+// of a ConfigFile; setting a different value raises the entry's SettingChanged and saves the file
+// when the file asks for it. ValueText turns values into the file's text and back.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -9,11 +9,11 @@ namespace BepInEx.Configuration
 {
     public abstract class ConfigEntryBase
     {
-        public ConfigFile ConfigFile { get; }
+        internal ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
-        public object DefaultValue { get; }
+        internal object DefaultValue { get; }
 
         public abstract object BoxedValue { get; set; }
 
@@ -54,7 +54,7 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription configDescription)
             : base(configFile, definition, typeof(T), defaultValue, configDescription)
         {
-            _value = Clamp(defaultValue);
+            _value = defaultValue;
         }
 
         public T Value
@@ -62,7 +62,6 @@ namespace BepInEx.Configuration
             get { return _value; }
             set
             {
-                value = Clamp(value);
                 if (EqualityComparer<T>.Default.Equals(_value, value))
                 {
                     return;
@@ -83,14 +82,8 @@ namespace BepInEx.Configuration
         {
             if (ValueText.TryRead(text, typeof(T), out var parsed))
             {
-                _value = Clamp((T)parsed);
+                _value = (T)parsed;
             }
-        }
-
-        private T Clamp(T value)
-        {
-            var range = Description.AcceptableValues;
-            return range == null ? value : (T)range.Clamp(value);
         }
     }
 

@@ -16,19 +16,17 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         private readonly BepInPlugin _owner;
 
-        public string ConfigFilePath { get; }
+        internal string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
 
         // Non-public as in BepInEx; the plug-in reaches it by reflection.
         protected Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
 
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
-
         public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
         {
         }
 
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        internal ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             if (configPath == null)
             {
@@ -56,24 +54,9 @@ namespace BepInEx.Configuration
             get { lock (_ioLock) return _entries.Keys.ToList(); }
         }
 
-        public int Count
-        {
-            get { lock (_ioLock) return _entries.Count; }
-        }
-
         public ConfigEntryBase this[ConfigDefinition key]
         {
             get { lock (_ioLock) return _entries[key]; }
-        }
-
-        public ConfigEntryBase this[string section, string key]
-        {
-            get { return this[new ConfigDefinition(section, key)]; }
-        }
-
-        public bool ContainsKey(ConfigDefinition key)
-        {
-            lock (_ioLock) return _entries.ContainsKey(key);
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
@@ -81,12 +64,7 @@ namespace BepInEx.Configuration
             return Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
         }
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
-        {
-            return Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
-        }
-
-        public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
+        internal ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {
             lock (_ioLock)
             {
@@ -110,7 +88,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        public void Reload()
+        private void Reload()
         {
             lock (_ioLock)
             {
@@ -200,16 +178,11 @@ namespace BepInEx.Configuration
             }
             text.Append("# Setting type: ").Append(entry.SettingType.Name).Append('\n');
             text.Append("# Default value: ").Append(ValueText.Write(entry.DefaultValue, entry.SettingType)).Append('\n');
-            if (entry.Description.AcceptableValues != null)
-            {
-                text.Append(entry.Description.AcceptableValues.ToDescriptionString()).Append('\n');
-            }
             text.Append(entry.Definition.Key).Append(" = ").Append(entry.GetSerializedValue()).Append("\n\n");
         }
 
         internal void OnSettingChanged(ConfigEntryBase changed)
         {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(changed));
             if (SaveOnConfigSet)
             {
                 Save();

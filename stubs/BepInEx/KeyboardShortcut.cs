@@ -1,6 +1,5 @@
 // Stands in for BepInEx's KeyboardShortcut. Here it is a main key plus modifier keys, written as
-// "A + LeftControl" (main key first), read back from that text, and checked against the Unity
-// stand-in's Input keys.
+// "A + LeftControl" (main key first) and read back from that text.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,7 +9,7 @@ namespace BepInEx.Configuration
 {
     public struct KeyboardShortcut
     {
-        public static readonly KeyboardShortcut Empty = new KeyboardShortcut();
+        internal static readonly KeyboardShortcut Empty = new KeyboardShortcut();
 
         private readonly KeyCode _mainKey;
         private readonly KeyCode[] _modifiers;
@@ -30,12 +29,12 @@ namespace BepInEx.Configuration
             get { return _mainKey; }
         }
 
-        public IEnumerable<KeyCode> Modifiers
+        internal IEnumerable<KeyCode> Modifiers
         {
             get { return _modifiers ?? new KeyCode[0]; }
         }
 
-        public static KeyboardShortcut Deserialize(string str)
+        internal static KeyboardShortcut Deserialize(string str)
         {
             var keys = new List<KeyCode>();
             foreach (string part in (str ?? "").Split('+'))
@@ -49,21 +48,6 @@ namespace BepInEx.Configuration
                 keys.Add(key);
             }
             return new KeyboardShortcut(keys[0], keys.Skip(1).ToArray());
-        }
-
-        public bool IsPressed()
-        {
-            return _mainKey != KeyCode.None && Input.GetKey(_mainKey) && ModifiersHeld();
-        }
-
-        public bool IsDown()
-        {
-            return _mainKey != KeyCode.None && Input.GetKeyDown(_mainKey) && ModifiersHeld();
-        }
-
-        private bool ModifiersHeld()
-        {
-            return Modifiers.All(k => Input.GetKey(k));
         }
 
         public override string ToString()

@@ -6,7 +6,7 @@ using System;
 namespace BepInEx.Logging
 {
     [Flags]
-    public enum LogLevel
+    internal enum LogLevel
     {
         None = 0,
         Fatal = 1,
@@ -44,21 +44,16 @@ namespace BepInEx.Logging
 
     public class ManualLogSource
     {
-        public string SourceName { get; }
+        internal string SourceName { get; }
 
-        public ManualLogSource(string sourceName)
+        internal ManualLogSource(string sourceName)
         {
             SourceName = sourceName;
         }
 
-        public void Log(LogLevel level, object data)
+        internal void Log(LogLevel level, object data)
         {
             Logger.Write("[" + level.ToString().PadRight(7) + ": " + SourceName + "] " + data);
-        }
-
-        public void LogFatal(object data)
-        {
-            Log(LogLevel.Fatal, data);
         }
 
         public void LogError(object data)
@@ -71,19 +66,9 @@ namespace BepInEx.Logging
             Log(LogLevel.Warning, data);
         }
 
-        public void LogMessage(object data)
-        {
-            Log(LogLevel.Message, data);
-        }
-
         public void LogInfo(object data)
         {
             Log(LogLevel.Info, data);
-        }
-
-        public void LogDebug(object data)
-        {
-            Log(LogLevel.Debug, data);
         }
     }
 }

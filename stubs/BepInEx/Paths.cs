@@ -8,12 +8,12 @@ namespace BepInEx
     {
         private static string _root;
 
-        public static string GameRootPath
+        internal static string GameRootPath
         {
             get { return _root ?? (_root = Directory.GetCurrentDirectory()); }
         }
 
-        public static string BepInExRootPath
+        internal static string BepInExRootPath
         {
             get { return Path.Combine(GameRootPath, "BepInEx"); }
         }

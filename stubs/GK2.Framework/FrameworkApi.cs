@@ -40,7 +40,7 @@ namespace GK2.Framework
                 Log.LogWarning(meta.Id + " is registered already");
                 return;
             }
-            var context = new Gk2ModContext(mod, config);
+            var context = new Gk2ModContext(config);
             mod.OnRegister(context);
             Registered.Add(new RegisteredMod(mod, context));
             Log.LogInfo("Registered " + meta.Id + " " + meta.Version + " (" + context.Settings.All.Count + " settings)");

@@ -34,7 +34,7 @@ namespace GK2.Framework
             map[key] = text;
         }
 
-        public static string Translate(string key)
+        internal static string Translate(string key)
         {
             if (key == null)
             {

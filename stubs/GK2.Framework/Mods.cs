@@ -9,13 +9,9 @@ namespace GK2.Framework
     public class Gk2ModMetadata
     {
         public string Id { get; }
-        public string Name { get; }
-        public string Author { get; }
-        public string Version { get; }
-        public string Description { get; }
-        // A library mod only serves other mods; a hidden one is left out of the framework's list.
-        public bool IsLibrary { get; }
-        public bool Hidden { get; }
+        internal string Name { get; }
+        internal string Author { get; }
+        internal string Version { get; }
 
         public Gk2ModMetadata(string id, string name, string author, string version, string description, bool isLibrary, bool hidden)
         {
@@ -23,25 +19,13 @@ namespace GK2.Framework
             Name = name;
             Author = author;
             Version = version;
-            Description = description;
-            IsLibrary = isLibrary;
-            Hidden = hidden;
         }
     }
 
     public class Gk2ModDependency
     {
-        public string Guid { get; }
-        public string MinVersion { get; }
-        public string MaxVersion { get; }
-        public bool Optional { get; }
-
         public Gk2ModDependency(string guid, string minVersion, string maxVersion, bool optional)
         {
-            Guid = guid;
-            MinVersion = minVersion;
-            MaxVersion = maxVersion;
-            Optional = optional;
         }
     }
 
@@ -55,12 +39,10 @@ namespace GK2.Framework
     public class Gk2ModContext
     {
         public Gk2Settings Settings { get; }
-        public ConfigFile Config { get; }
-        public Gk2ModBase Mod { get; }
+        internal ConfigFile Config { get; }
 
-        internal Gk2ModContext(Gk2ModBase mod, ConfigFile config)
+        internal Gk2ModContext(ConfigFile config)
         {
-            Mod = mod;
             Config = config;
             Settings = new Gk2Settings(config);
         }
@@ -69,15 +51,11 @@ namespace GK2.Framework
     public class RegisteredMod
     {
         public Gk2ModMetadata Metadata { get; }
-        public Gk2ModBase Mod { get; }
-        public ConfigFile Config { get; }
-        public Gk2Settings Settings { get; }
+        internal Gk2Settings Settings { get; }
 
         internal RegisteredMod(Gk2ModBase mod, Gk2ModContext context)
         {
             Metadata = mod.Metadata;
-            Mod = mod;
-            Config = context.Config;
             Settings = context.Settings;
         }
     }

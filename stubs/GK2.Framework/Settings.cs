@@ -6,21 +6,17 @@ using BepInEx.Configuration;
 
 namespace GK2.Framework
 {
-    public class Gk2Setting
+    internal class Gk2Setting
     {
-        public string Section { get; }
-        public string Key { get; }
-        public string Label { get; }
-        public string Description { get; }
-        public int Order { get; }
-        public ConfigEntryBase Entry { get; }
+        internal string Section { get; }
+        internal string Label { get; }
+        internal int Order { get; }
+        internal ConfigEntryBase Entry { get; }
 
-        internal Gk2Setting(string section, string key, string label, string description, int order, ConfigEntryBase entry)
+        internal Gk2Setting(string section, string label, int order, ConfigEntryBase entry)
         {
             Section = section;
-            Key = key;
             Label = label;
-            Description = description;
             Order = order;
             Entry = entry;
         }
@@ -36,7 +32,7 @@ namespace GK2.Framework
             _config = config;
         }
 
-        public IReadOnlyList<Gk2Setting> All
+        internal IReadOnlyList<Gk2Setting> All
         {
             get { return _all; }
         }
@@ -59,7 +55,7 @@ namespace GK2.Framework
         private void Add<T>(string section, string key, T defaultValue, string label, string description, int order)
         {
             var entry = _config.Bind(section, key, defaultValue, new ConfigDescription(description ?? ""));
-            _all.Add(new Gk2Setting(section, key, label, description, order, entry));
+            _all.Add(new Gk2Setting(section, label, order, entry));
         }
     }
 }

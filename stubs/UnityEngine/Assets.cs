@@ -41,9 +41,9 @@ namespace UnityEngine
 
         public TextureWrapMode wrapMode { get; set; }
 
-        public int width { get; protected set; }
+        internal int width { get; private protected set; }
 
-        public int height { get; protected set; }
+        internal int height { get; private protected set; }
     }
 
     public sealed class Texture2D : Texture
@@ -83,17 +83,6 @@ namespace UnityEngine
             }
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            if (pixels.Length == 0)
-            {
-                return Color.clear;
-            }
-            x = Mathf.Clamp(x, 0, width - 1);
-            y = Mathf.Clamp(y, 0, height - 1);
-            return pixels[y * width + x];
-        }
-
         public void Apply()
         {
         }
@@ -107,11 +96,9 @@ namespace UnityEngine
 
         public Texture2D texture { get; private set; }
 
-        public Rect rect { get; private set; }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
-            return new Sprite { texture = texture, rect = rect };
+            return new Sprite { texture = texture };
         }
     }
 }

@@ -124,7 +124,6 @@ namespace UnityEngine
             Transform old = transform;
             fresh.owner = this;
             fresh.localPosition = old.localPosition;
-            fresh.eulerAngles = old.eulerAngles;
             fresh.parentTransform = old.parentTransform;
             if (old.parentTransform != null)
             {
@@ -143,7 +142,7 @@ namespace UnityEngine
             old.MarkDestroyed();
         }
 
-        public T GetComponent<T>()
+        internal T GetComponent<T>()
         {
             foreach (Component c in components)
             {
@@ -155,19 +154,7 @@ namespace UnityEngine
             return default(T);
         }
 
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in components)
-            {
-                if (type.IsInstanceOfType(c))
-                {
-                    return c;
-                }
-            }
-            return null;
-        }
-
-        public T[] GetComponents<T>()
+        internal T[] GetComponents<T>()
         {
             List<T> found = new List<T>();
             foreach (Component c in components)
@@ -180,13 +167,7 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public T GetComponentInChildren<T>(bool includeInactive = false)
-        {
-            T[] all = GetComponentsInChildren<T>(includeInactive);
-            return all.Length > 0 ? all[0] : default(T);
-        }
-
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+        internal T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             List<T> found = new List<T>();
             Collect(this, includeInactive, found);
@@ -212,7 +193,7 @@ namespace UnityEngine
             }
         }
 
-        public T GetComponentInParent<T>()
+        internal T GetComponentInParent<T>()
         {
             for (Transform t = transform; t != null; t = t.parentTransform)
             {
@@ -314,11 +295,6 @@ namespace UnityEngine
             return owner != null ? owner.GetComponent<T>() : default(T);
         }
 
-        public Component GetComponent(Type type)
-        {
-            return owner?.GetComponent(type);
-        }
-
         public T[] GetComponents<T>()
         {
             return owner != null ? owner.GetComponents<T>() : new T[0];
@@ -333,11 +309,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>()
         {
             return owner != null ? owner.GetComponentInParent<T>() : default(T);
-        }
-
-        public T GetComponentInChildren<T>()
-        {
-            return owner != null ? owner.GetComponentInChildren<T>(false) : default(T);
         }
 
         public T[] GetComponentsInChildren<T>()
@@ -412,8 +383,6 @@ namespace UnityEngine
             set { local = value; }
         }
 
-        public Vector3 eulerAngles { get; set; }
-
         public Transform parent
         {
             get { return parentTransform; }
@@ -427,11 +396,6 @@ namespace UnityEngine
         public Transform GetChild(int index)
         {
             return children[index];
-        }
-
-        public void SetParent(Transform parent)
-        {
-            SetParent(parent, true);
         }
 
         public void SetParent(Transform parent, bool worldPositionStays)

@@ -53,10 +53,6 @@ namespace UnityEngine
 
     public sealed class Event
     {
-        public Event()
-        {
-        }
-
         internal Event(EventType type)
         {
             this.type = type;
@@ -68,15 +64,6 @@ namespace UnityEngine
 
         public KeyCode keyCode { get; set; }
 
-        public Vector2 mousePosition { get; set; }
-
-        public char character { get; set; }
-
-        public bool isKey
-        {
-            get { return type == EventType.KeyDown || type == EventType.KeyUp; }
-        }
-
         public void Use()
         {
             type = EventType.Used;
@@ -87,43 +74,29 @@ namespace UnityEngine
     {
         public static readonly GUIContent none = new GUIContent("");
 
-        public GUIContent()
-        {
-        }
-
         public GUIContent(string text)
         {
             this.text = text;
         }
 
-        public GUIContent(Texture image)
+        internal GUIContent(Texture image)
         {
             this.image = image;
         }
 
-        public GUIContent(string text, Texture image)
-        {
-            this.text = text;
-            this.image = image;
-        }
+        internal string text { get; set; } = "";
 
-        public string text { get; set; } = "";
-
-        public Texture image { get; set; }
-
-        public string tooltip { get; set; } = "";
+        internal Texture image { get; set; }
     }
 
     public class GUIStyleState
     {
         public Color textColor { get; set; } = Color.black;
-
-        public Texture2D background { get; set; }
     }
 
     public class GUIStyle
     {
-        public GUIStyle()
+        internal GUIStyle()
         {
         }
 
@@ -139,8 +112,7 @@ namespace UnityEngine
             fontStyle = other.fontStyle;
             richText = other.richText;
             wordWrap = other.wordWrap;
-            normal = new GUIStyleState { textColor = other.normal.textColor, background = other.normal.background };
-            hover = new GUIStyleState { textColor = other.hover.textColor, background = other.hover.background };
+            normal = new GUIStyleState { textColor = other.normal.textColor };
         }
 
         public TextAnchor alignment { get; set; }
@@ -156,8 +128,6 @@ namespace UnityEngine
         public bool wordWrap { get; set; }
 
         public GUIStyleState normal { get; set; } = new GUIStyleState();
-
-        public GUIStyleState hover { get; set; } = new GUIStyleState();
 
         private float Size
         {
@@ -207,14 +177,6 @@ namespace UnityEngine
         public GUIStyle label { get; set; } = new GUIStyle { wordWrap = true };
 
         public GUIStyle box { get; set; } = new GUIStyle { alignment = TextAnchor.UpperCenter };
-
-        public GUIStyle button { get; set; } = new GUIStyle { alignment = TextAnchor.MiddleCenter };
-
-        public GUIStyle textField { get; set; } = new GUIStyle();
-
-        public GUIStyle toggle { get; set; } = new GUIStyle();
-
-        public GUIStyle window { get; set; } = new GUIStyle { alignment = TextAnchor.UpperCenter };
     }
 
     public sealed class GUILayoutOption
@@ -232,10 +194,6 @@ namespace UnityEngine
     public static class GUIUtility
     {
         public static string systemCopyBuffer { get; set; } = "";
-
-        public static int hotControl { get; set; }
-
-        public static int keyboardControl { get; set; }
 
         public static void RotateAroundPivot(float angle, Vector2 pivotPoint)
         {
@@ -267,14 +225,6 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
 
         public static Color backgroundColor { get; set; } = Color.white;
-
-        public static Color contentColor { get; set; } = Color.white;
-
-        public static bool enabled { get; set; } = true;
-
-        public static bool changed { get; set; }
-
-        public static int depth { get; set; }
 
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
@@ -332,10 +282,6 @@ namespace UnityEngine
         {
             color = Color.white;
             backgroundColor = Color.white;
-            contentColor = Color.white;
-            enabled = true;
-            changed = false;
-            depth = 0;
             matrix = Matrix4x4.identity;
             nextName = null;
         }
@@ -390,7 +336,6 @@ namespace UnityEngine
             Record("toggle", text, TakeName());
             if (TakePress(text))
             {
-                changed = true;
                 return !value;
             }
             return value;
@@ -408,10 +353,6 @@ namespace UnityEngine
                 {
                     typed = typed.Substring(0, maxLength);
                 }
-                if (typed != text)
-                {
-                    changed = true;
-                }
                 return typed;
             }
             return text;
@@ -423,109 +364,14 @@ namespace UnityEngine
             return value;
         }
 
-        public static void Box(Rect position, string text)
-        {
-            Show("box", new GUIContent(text));
-        }
-
-        public static void Box(Rect position, string text, GUIStyle style)
-        {
-            Show("box", new GUIContent(text));
-        }
-
         public static void Box(Rect position, GUIContent content)
         {
             Show("box", content);
         }
 
-        public static void Box(Rect position, GUIContent content, GUIStyle style)
-        {
-            Show("box", content);
-        }
-
-        public static void Label(Rect position, string text)
-        {
-            Show("label", new GUIContent(text));
-        }
-
         public static void Label(Rect position, string text, GUIStyle style)
         {
             Show("label", new GUIContent(text));
-        }
-
-        public static void Label(Rect position, GUIContent content)
-        {
-            Show("label", content);
-        }
-
-        public static void Label(Rect position, GUIContent content, GUIStyle style)
-        {
-            Show("label", content);
-        }
-
-        public static void Label(Rect position, Texture image)
-        {
-            Show("label", new GUIContent(image));
-        }
-
-        public static void Label(Rect position, Texture image, GUIStyle style)
-        {
-            Show("label", new GUIContent(image));
-        }
-
-        public static bool Button(Rect position, string text)
-        {
-            return DoButton(text);
-        }
-
-        public static bool Button(Rect position, string text, GUIStyle style)
-        {
-            return DoButton(text);
-        }
-
-        public static bool Button(Rect position, GUIContent content)
-        {
-            return DoButton(content?.text);
-        }
-
-        public static bool Button(Rect position, GUIContent content, GUIStyle style)
-        {
-            return DoButton(content?.text);
-        }
-
-        public static bool Toggle(Rect position, bool value, string text)
-        {
-            return DoToggle(value, text);
-        }
-
-        public static bool Toggle(Rect position, bool value, string text, GUIStyle style)
-        {
-            return DoToggle(value, text);
-        }
-
-        public static string TextField(Rect position, string text)
-        {
-            return DoTextField(text, -1);
-        }
-
-        public static string TextField(Rect position, string text, int maxLength)
-        {
-            return DoTextField(text, maxLength);
-        }
-
-        public static string TextField(Rect position, string text, GUIStyle style)
-        {
-            return DoTextField(text, -1);
-        }
-
-        public static string TextField(Rect position, string text, int maxLength, GUIStyle style)
-        {
-            return DoTextField(text, maxLength);
-        }
-
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
-        {
-            return DoSlider(value);
         }
 
         public static void DrawTexture(Rect position, Texture image)
@@ -546,14 +392,6 @@ namespace UnityEngine
         {
             nextName = name;
         }
-
-        public static void BeginGroup(Rect position)
-        {
-        }
-
-        public static void EndGroup()
-        {
-        }
     }
 
     public static class GUILayout
@@ -567,10 +405,6 @@ namespace UnityEngine
         }
 
         public static void BeginHorizontal(params GUILayoutOption[] options)
-        {
-        }
-
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options)
         {
         }
 
@@ -604,21 +438,6 @@ namespace UnityEngine
             return GUI.DoButton(text);
         }
 
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options)
-        {
-            return GUI.DoButton(text);
-        }
-
-        public static bool Button(GUIContent content, params GUILayoutOption[] options)
-        {
-            return GUI.DoButton(content?.text);
-        }
-
-        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
-        {
-            return GUI.DoButton(content?.text);
-        }
-
         public static void Label(string text, params GUILayoutOption[] options)
         {
             GUI.Show("label", new GUIContent(text));
@@ -629,42 +448,12 @@ namespace UnityEngine
             GUI.Show("label", new GUIContent(text));
         }
 
-        public static void Label(GUIContent content, params GUILayoutOption[] options)
-        {
-            GUI.Show("label", content);
-        }
-
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
-        {
-            GUI.Show("label", content);
-        }
-
         public static void Label(Texture image, params GUILayoutOption[] options)
         {
             GUI.Show("label", new GUIContent(image));
         }
 
-        public static void Label(Texture image, GUIStyle style, params GUILayoutOption[] options)
-        {
-            GUI.Show("label", new GUIContent(image));
-        }
-
-        public static void Box(string text, params GUILayoutOption[] options)
-        {
-            GUI.Show("box", new GUIContent(text));
-        }
-
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options)
-        {
-            GUI.Show("box", new GUIContent(text));
-        }
-
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options)
-        {
-            return GUI.DoToggle(value, text);
-        }
-
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options)
         {
             return GUI.DoToggle(value, text);
         }
@@ -675,16 +464,6 @@ namespace UnityEngine
         }
 
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options)
-        {
-            return GUI.DoTextField(text, maxLength);
-        }
-
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options)
-        {
-            return GUI.DoTextField(text, -1);
-        }
-
-        public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options)
         {
             return GUI.DoTextField(text, maxLength);
         }
@@ -715,26 +494,6 @@ namespace UnityEngine
         public static GUILayoutOption MinWidth(float minWidth)
         {
             return new GUILayoutOption("MinWidth", minWidth);
-        }
-
-        public static GUILayoutOption MaxWidth(float maxWidth)
-        {
-            return new GUILayoutOption("MaxWidth", maxWidth);
-        }
-
-        public static GUILayoutOption MinHeight(float minHeight)
-        {
-            return new GUILayoutOption("MinHeight", minHeight);
-        }
-
-        public static GUILayoutOption ExpandWidth(bool expand)
-        {
-            return new GUILayoutOption("ExpandWidth", expand);
-        }
-
-        public static GUILayoutOption ExpandHeight(bool expand)
-        {
-            return new GUILayoutOption("ExpandHeight", expand);
         }
     }
 }

@@ -12,7 +12,7 @@ namespace UnityEngine
     {
         public DefaultExecutionOrder(int order) { this.order = order; }
 
-        public int order { get; private set; }
+        internal int order { get; private set; }
 
         internal static int Of(Type t)
         {
@@ -82,8 +82,6 @@ namespace UnityEngine
 
         private static void GuiPass(Event e)
         {
-            Vector3 m = Input.mousePosition;
-            e.mousePosition = new Vector2(m.x, Screen.height - m.y);
             Event.current = e;
             try
             {
@@ -152,53 +150,32 @@ namespace UnityEngine
 
     public static class Time
     {
-        private static double now;
         private static double unscaledNow;
 
         public static int frameCount { get; private set; }
-
-        public static float time
-        {
-            get { return (float)now; }
-        }
-
-        public static float deltaTime { get; private set; }
 
         public static float unscaledTime
         {
             get { return (float)unscaledNow; }
         }
 
-        public static float unscaledDeltaTime { get; private set; }
-
         public static float realtimeSinceStartup
         {
             get { return (float)unscaledNow; }
         }
 
-        public static float timeScale { get; set; } = 1f;
-
         internal static void Advance(float seconds)
         {
             frameCount++;
-            unscaledDeltaTime = seconds;
             unscaledNow += seconds;
-            deltaTime = seconds * timeScale;
-            now += deltaTime;
         }
     }
 
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
+        public static int width { get; } = 1920;
 
-        public static int height { get; private set; } = 1080;
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            Screen.width = width;
-            Screen.height = height;
-        }
+        public static int height { get; } = 1080;
     }
 
     public enum KeyCode
@@ -299,9 +276,7 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> PendingDown = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> PendingUp = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> Up = new HashSet<KeyCode>();
         private static readonly List<KeyCode> KeyEvents = new List<KeyCode>();
 
         public static Vector3 mousePosition { get; private set; }
@@ -316,11 +291,6 @@ namespace UnityEngine
             return Down.Contains(key);
         }
 
-        public static bool GetKeyUp(KeyCode key)
-        {
-            return Up.Contains(key);
-        }
-
         public static void SetKey(KeyCode key, bool down)
         {
             if (down && Held.Add(key))
@@ -328,9 +298,9 @@ namespace UnityEngine
                 PendingDown.Add(key);
                 KeyEvents.Add(key);
             }
-            else if (!down && Held.Remove(key))
+            else if (!down)
             {
-                PendingUp.Add(key);
+                Held.Remove(key);
             }
         }
 
@@ -339,28 +309,15 @@ namespace UnityEngine
             mousePosition = p;
         }
 
-        public static void ReleaseAll()
-        {
-            Held.Clear();
-            PendingDown.Clear();
-            PendingUp.Clear();
-            Down.Clear();
-            Up.Clear();
-            KeyEvents.Clear();
-        }
-
         internal static void BeginFrame()
         {
             Down.UnionWith(PendingDown);
-            Up.UnionWith(PendingUp);
             PendingDown.Clear();
-            PendingUp.Clear();
         }
 
         internal static void EndFrame()
         {
             Down.Clear();
-            Up.Clear();
         }
 
         internal static List<KeyCode> TakeKeyEvents()
@@ -373,19 +330,12 @@ namespace UnityEngine
 
     public static class Application
     {
+        // The plug-in subscribes; no run here quits, so nothing raises it.
+#pragma warning disable CS0067
         public static event Action quitting;
+#pragma warning restore CS0067
 
         public static event Action<string> UrlOpened;
-
-        public static bool isPlaying
-        {
-            get { return true; }
-        }
-
-        public static void Quit()
-        {
-            quitting?.Invoke();
-        }
 
         public static void OpenURL(string url)
         {
@@ -419,11 +369,6 @@ namespace UnityEngine.SceneManagement
             get { return sceneName; }
         }
 
-        public bool isLoaded
-        {
-            get { return valid; }
-        }
-
         public bool IsValid()
         {
             return valid;
@@ -437,7 +382,7 @@ namespace UnityEngine.SceneManagement
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
 
-        public static Scene GetActiveScene()
+        internal static Scene GetActiveScene()
         {
             return active;
         }
@@ -446,7 +391,7 @@ namespace UnityEngine.SceneManagement
         {
             foreach (Object o in Registry.Live())
             {
-                if (o is GameObject go && go && go.transform.parent == null && !go.dontDestroyOnLoad)
+                if (o is GameObject go && go != null && go.transform.parent == null && !go.dontDestroyOnLoad)
                 {
                     Object.DestroyImmediate(go);
                 }

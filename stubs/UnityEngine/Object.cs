@@ -67,7 +67,7 @@ namespace UnityEngine
             Pending.Add(obj);
         }
 
-        public static void DestroyImmediate(Object obj)
+        internal static void DestroyImmediate(Object obj)
         {
             if (obj == null)
             {
@@ -160,11 +160,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b)
         {
             return !(a == b);
-        }
-
-        public static implicit operator bool(Object exists)
-        {
-            return (object)exists != null && !exists.destroyed;
         }
 
         public override bool Equals(object other)

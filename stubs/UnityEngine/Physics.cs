@@ -36,36 +36,9 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int AllLayers = ~0;
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents)
-        {
-            return Overlap(center, halfExtents, AllLayers, QueryTriggerInteraction.UseGlobal).ToArray();
-        }
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation)
-        {
-            return Overlap(center, halfExtents, AllLayers, QueryTriggerInteraction.UseGlobal).ToArray();
-        }
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask)
-        {
-            return Overlap(center, halfExtents, layerMask, QueryTriggerInteraction.UseGlobal).ToArray();
-        }
-
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             return Overlap(center, halfExtents, layerMask, queryTriggerInteraction).ToArray();
-        }
-
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results)
-        {
-            return Fill(Overlap(center, halfExtents, AllLayers, QueryTriggerInteraction.UseGlobal), results);
-        }
-
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation)
-        {
-            return Fill(Overlap(center, halfExtents, AllLayers, QueryTriggerInteraction.UseGlobal), results);
         }
 
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask)

@@ -34,8 +34,6 @@ namespace TMPro
 
     public class TextMeshProUGUI : Graphic
     {
-        public string text { get; set; } = "";
-
         public TMP_FontAsset font { get; set; }
 
         public Material fontSharedMaterial { get; set; }
@@ -43,7 +41,5 @@ namespace TMPro
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
 
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
-
-        public float fontSize { get; set; } = 36f;
     }
 }

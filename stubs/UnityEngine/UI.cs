@@ -27,16 +27,6 @@ namespace UnityEngine.Events
             listeners.Add(call);
         }
 
-        public void RemoveListener(UnityAction call)
-        {
-            listeners.Remove(call);
-        }
-
-        public void RemoveAllListeners()
-        {
-            listeners.Clear();
-        }
-
         public void Invoke()
         {
             foreach (UnityAction call in listeners.ToArray())
@@ -105,7 +95,5 @@ namespace UnityEngine.UI
         public Navigation navigation { get; set; } = new Navigation { mode = Navigation.Mode.Automatic };
 
         public Graphic targetGraphic { get; set; }
-
-        public bool interactable { get; set; } = true;
     }
 }
