@@ -20,7 +20,6 @@ namespace GK2MoveBuilding
         private static List<Inventory> _stores;
         private static int _turns;
         private static bool _switching;
-        private static bool _affordOnly;
         private static float _seenAt;
         private static WgoBuildPointer _pointer;
         private static WgoData _added;
@@ -227,21 +226,15 @@ namespace GK2MoveBuilding
                 + "  " + Pad.Glyphs(CancelChord) + " " + BpText.DlgCancel : null, 0.2f);
         }
 
-        // Turned machines that cannot turn themselves no longer line up with their belts.
+        // Turned with the blueprint, a piece that cannot turn itself (a machine with its belts
+        // fixed) no longer lines up with its neighbours.
         private static void Imperfect()
         {
-            var stiff = _turns == 0 ? new List<string>() : _bp.Pieces.Where(p => !Shapes[p.Id].Turns && IsMachine(p.Id)).Select(p => Name(p.Id)).Distinct().ToList();
-            int count = _turns == 0 ? 0 : _bp.Pieces.Count(p => !Shapes[p.Id].Turns && IsMachine(p.Id));
-            if (count == 0) { HintPanel.ClearNote(); return; }
-            string note = count == 1 ? BpText.TurnImperfectOne(stiff[0]) : BpText.TurnImperfect(count);
+            var stiff = _turns == 0 ? new List<BpPiece>() : _bp.Pieces.Where(p => !Shapes[p.Id].Turns).ToList();
+            if (stiff.Count == 0) { HintPanel.ClearNote(); return; }
+            string note = stiff.Count == 1 ? BpText.TurnImperfectOne(Name(stiff[0].Id)) : BpText.TurnImperfect(stiff.Count);
             HintPanel.Note(note, 4f);
             Ui.Say(note);
-        }
-
-        private static bool IsMachine(string id)
-        {
-            var c = GameBalance.Me.buildableWgos[id];
-            return c != null && GameBalance.Me.conveyorWgosCache.ContainsKey(id) && c.outputItems != null;
         }
 
         // Where each piece goes with the aim at pointerAt: its centre, its facing and its footprint.
@@ -301,10 +294,10 @@ namespace GK2MoveBuilding
             if (Sl.Available) buttons.Add(BpText.DlgList);
             buttons.Add(BpText.DlgCancel);
             AimWith(at);
-            GameDialog.Show(BpText.DlgTitle, BpText.DlgInfo(string.Join("\n", missing.ToArray())), buttons.ToArray(), i => Answer(buttons[i], spots, at));
+            GameDialog.Show(BpText.DlgTitle, BpText.DlgInfo(string.Join("\n", missing.ToArray())), buttons.ToArray(), i => Answer(buttons[i], spots));
         }
 
-        private static void Answer(string button, List<Spot> spots, Vector3 at)
+        private static void Answer(string button, List<Spot> spots)
         {
             if (State != PasteState.Asking) return;
             if (button == BpText.DlgBuild) { Place(spots, true); return; }
@@ -386,7 +379,6 @@ namespace GK2MoveBuilding
         private static void Place(List<Spot> spots, bool affordOnly)
         {
             State = PasteState.Placing;
-            _affordOnly = affordOnly;
             var list = DeskList();
             int done = 0;
             foreach (var s in spots)

@@ -1,4 +1,4 @@
-// Stand-in for Unity's TextMeshPro part: a text component that only holds its text and settings.
+// Stand-in for Unity's TextMeshPro part: a text component that only holds its settings.
 using UnityEngine;
 using UnityEngine.UI;
 
