@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine: the player loop the host steps by hand (Awake, Start, Update, OnGUI, OnDestroy), Time, Screen, Input set by the host, Application and scenes.
+// Stand-in for Unity's engine: the player loop the host steps by hand (Awake, Start, Update, OnGUI, OnDestroy, in DefaultExecutionOrder; Destroy at the end of the frame), Time, Screen, Input set by the host, Application and scenes.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
