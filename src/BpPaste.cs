@@ -183,7 +183,7 @@ namespace GK2MoveBuilding
             var unknown = _bp.Pieces.Where(p => !Shapes.ContainsKey(p.Id)).Select(p => p.Id).Distinct().ToList();
             if (unknown.Count > 0)
             {
-                Ui.Say(BpText.PasteLocked(string.Join(", ", unknown.Select(Name).ToArray())));
+                Ui.Say(BpText.PasteLocked(string.Join(", ", unknown.Select(Upgrade.Name).ToArray())));
                 Leave("pieces the game does not know: " + string.Join(", ", unknown.ToArray()));
                 return;
             }
@@ -232,7 +232,7 @@ namespace GK2MoveBuilding
         {
             var stiff = _turns == 0 ? new List<BpPiece>() : _bp.Pieces.Where(p => !Shapes[p.Id].Turns).ToList();
             if (stiff.Count == 0) { HintPanel.ClearNote(); return; }
-            string note = stiff.Count == 1 ? BpText.TurnImperfectOne(Name(stiff[0].Id)) : BpText.TurnImperfect(stiff.Count);
+            string note = stiff.Count == 1 ? BpText.TurnImperfectOne(Upgrade.Name(stiff[0].Id)) : BpText.TurnImperfect(stiff.Count);
             HintPanel.Note(note, 4f);
             Ui.Say(note);
         }
@@ -283,7 +283,7 @@ namespace GK2MoveBuilding
             var at = PointerPos();
             var spots = Layout(at);
             var list = DeskList();
-            var locked = _bp.Pieces.Where(p => !list.ContainsKey(p.Id)).Select(p => Name(p.Id)).Distinct().ToList();
+            var locked = _bp.Pieces.Where(p => !list.ContainsKey(p.Id)).Select(p => Upgrade.Name(p.Id)).Distinct().ToList();
             if (locked.Count > 0) { Back(BpText.PasteLocked(string.Join(", ", locked.ToArray())), at); return; }
             int blocked = spots.Count(s => !Fits(s));
             if (blocked > 0) { Back(BpText.PasteBlocked(blocked), at); return; }
@@ -336,7 +336,7 @@ namespace GK2MoveBuilding
             foreach (var kv in need)
             {
                 var one = new List<NeedItemData> { new NeedItemData(kv.Key, kv.Value) };
-                if (!stocks.HasItemsById(one, 1, null)) lines.Add(Name(kv.Key) + " x" + kv.Value);
+                if (!stocks.HasItemsById(one, 1, null)) lines.Add(Upgrade.Name(kv.Key) + " x" + kv.Value);
             }
             return lines;
         }
@@ -475,13 +475,6 @@ namespace GK2MoveBuilding
                 lay.UpdateSelection(rects, rects);
             }
             catch { }
-        }
-
-        private static string Name(string id)
-        {
-            string n = null;
-            try { n = LLBase.L(id); } catch { }
-            return string.IsNullOrEmpty(n) || n.StartsWith("[") ? id : n;
         }
     }
 }
