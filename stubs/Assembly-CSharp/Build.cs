@@ -156,12 +156,7 @@ public class WgoBuildPointer : BuildPointerObject
         takeResourcesAction = () => Stocks().Take(cost);
     }
 
-    private MultiInventory Stocks()
-    {
-        var m = new MultiInventory(MainGame.PlayerData, true);
-        foreach (var i in inventories) m.Add(i);
-        return m;
-    }
+    private MultiInventory Stocks() { return BuildManager.Stocks(inventories); }
 
     internal void Turn()
     {
@@ -538,7 +533,8 @@ public class BuildManager : LazySingleton<BuildManager>
         return UIBuildingWindow.Open(data, Stocks(inventories), WorldZone != null ? WorldZone.Data : null);
     }
 
-    private static MultiInventory Stocks(List<Inventory> inventories)
+    // The player's bag and belt with a desk's stores.
+    internal static MultiInventory Stocks(List<Inventory> inventories)
     {
         var m = new MultiInventory(MainGame.PlayerData, true);
         foreach (var i in inventories) m.Add(i);
