@@ -237,7 +237,6 @@ namespace GK2MoveBuilding
                 }
                 var updateDockPoints = AccessTools.Method(typeof(BuildController), "UpdateDockPointsHints");
                 if (updateDockPoints != null) harmony.Patch(updateDockPoints, finalizer: new HarmonyMethod(typeof(Plugin), nameof(HintsFinalizer)));
-                GraveDiag.Patch(harmony);
             }
             catch (Exception e) { Log.LogError("Patch failed: " + e); }
 
@@ -257,6 +256,9 @@ namespace GK2MoveBuilding
             ExtLoc.Override = langEntry.Value;
             langEntry.SettingChanged += delegate { ExtLoc.Override = langEntry.Value; };
             Diag.Bind(Config);
+            // The grave diagnostics are joined only when Diagnostics is on at start.
+            try { if (Diag.On) GraveDiag.Patch(new HarmonyLib.Harmony(Guid)); }
+            catch (Exception e) { Log.LogWarning("GraveDiag patch failed: " + e.Message); }
 
             Diag.Own(new[] { MoveRecord.Key, SaSettings.Key }, null, null);
             Framework.TryRegister(this);

@@ -62,14 +62,15 @@ namespace GK2MoveBuilding
         }
 
         // The sprite named by the MoveIcon setting; empty picks the first loaded sprite with
-        // "move" in its name. The candidates are logged once per setting value, so the player
-        // can choose another.
+        // "move" in its name, remove icons aside. The candidates are logged once per setting
+        // value, so the player can choose another.
         private static Sprite MoveIcon()
         {
             string want = (Plugin.MoveIconId.Value ?? "").Trim();
             if (_icon != null && _iconFor == want) return _icon;
             var all = Resources.FindObjectsOfTypeAll<Sprite>().Where(s => s != null && !string.IsNullOrEmpty(s.name)).ToList();
-            var candidates = all.Where(s => s.name.IndexOf("move", StringComparison.OrdinalIgnoreCase) >= 0)
+            var candidates = all.Where(s => s.name.IndexOf("move", StringComparison.OrdinalIgnoreCase) >= 0
+                    && s.name.IndexOf("remove", StringComparison.OrdinalIgnoreCase) < 0)
                 .Select(s => s.name).Distinct().OrderBy(n => n, StringComparer.Ordinal).ToList();
             Sprite found = want.Length > 0 ? all.FirstOrDefault(s => s.name == want) : null;
             if (want.Length > 0 && found == null) Plugin.Log.LogWarning("Move button: no sprite named " + want + " - picking one");

@@ -33,13 +33,15 @@ namespace GK2MoveBuilding.Tests
             Assert.Contains("drop iron x1 at (-3, -3)", log);
         }
 
-        // Job 3: the Move entry of a desk's build window picks up with a plain click; keep moving
-        // picks the next one; with it off build mode closes after placing.
+        // Job 3: the Move entry of a desk's build window shows a move icon, never the remove one,
+        // and picks up with a plain click; keep moving picks the next one; with it off build mode
+        // closes after placing.
         [Fact]
         public void MoveButtonKeepsMovingUntilLeft()
         {
-            string log = Run("new\nspawn builder_desk 0 0\nspawn chest_1 3 0\nspawn chest_1 -3 0\ndesk builder_desk");
+            string log = Run("new\nspawn builder_desk 0 0\nspawn chest_1 3 0\nspawn chest_1 -3 0\nconfig General MoveIcon icon_hammer\ndesk builder_desk\nconfig General MoveIcon \"\"\ndesk builder_desk");
             Assert.Contains("entry: Move [icon_arrows_move]", log);
+            Assert.Contains("icon icon_arrows_move; candidates: icon_arrows_move, icon_move_hand (", log);
             log = Run("choose Move\ncursor 3 0\nclick\nframe 3\ncursor 5 3\nclick\nframe 3\ncursor -3 0\nclick\nframe 3\ncursor -5 3\nclick\nframe 3\nshow");
             Assert.Contains("at (5, 3)", log);
             Assert.Contains("at (-5, 3)", log);

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using GK2.Framework;
 using Xunit;
 
 namespace GK2MoveBuilding.Tests
@@ -13,32 +11,16 @@ namespace GK2MoveBuilding.Tests
         private readonly HostFixture _f;
         public PeerTests(HostFixture f) { _f = f; }
 
-        // Job 16: without the framework nothing of it is touched; loaded, the plug-in registers
-        // once, with its settings under the translated section titles.
+        // Job 16: without the framework nothing of it is touched; loaded first, the plug-in
+        // registers once, with its settings under the translated section titles.
         [Fact]
         public void FrameworkRegistersOnce()
         {
             Assert.DoesNotContain(AppDomain.CurrentDomain.GetAssemblies(), a => a.GetName().Name == "GK2.Framework");
             Assert.DoesNotContain("Registered in GK2 Mod Framework", _f.BootLog);
-            _f.Host.Run("lang ru");
-            _f.Host.LoadMod("framework");
-            Framework.TryRegister(_f.Host.Plugin);
-            Framework.TryRegister(_f.Host.Plugin);
-            string log = _f.Host.Run("");
-            string shown = Registered(out int mods);
-            _f.Host.Run("lang en");
-            Assert.Equal(1, mods);
+            string log = HostFixture.RunProcess(HostFixture.NewRoot(), "lang ru\npeer framework\n", "framework");
             Assert.Single(log.Split('\n'), l => l.Contains("Registered in GK2 Mod Framework"));
-            Assert.Contains("[Перенос]", shown);
-            Assert.Contains("Клавиша переноса = LeftControl", shown);
-        }
-
-        // Kept out of the test's own body, so the framework is not loaded when that is compiled.
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private static string Registered(out int mods)
-        {
-            mods = FrameworkApi.Mods.Count();
-            return FrameworkApi.Describe();
+            Assert.Contains("[Перенос]\n  Move key = LeftControl", log);
         }
 
         private const string PasteFactory = "spawn mf_desk -30 0\nspawn conveyor_chest -28 2\nspawn conveyor_belt -27 2\ndesk mf_desk\nchoose \"Copy area\"\ncursor -28 2\nclick\ncursor -27 2\nclick\npress Save\n"

@@ -80,24 +80,28 @@ namespace GK2MoveBuilding.Tests
             Assert.DoesNotContain("Mod settings", log);
         }
 
+        private const string PlaceGrave = "spawn graveyard_desk 25 0\nspawn graveyard_module_1 30 0\ndesk graveyard_desk\nchoose \"Grave place\"\ncursor 29 1\nframe 2\nrclick\n";
+
         // Job 17: with diagnostics on, the start names the family plug-ins loaded, the shared
         // records and what this plug-in published; skipped decisions and a grave being placed
-        // are logged too.
+        // are logged too, and the grave lines only then.
         [Fact]
         public void Diagnostics()
         {
+            Assert.DoesNotContain("GraveDiag", _f.Host.Run("new\n" + PlaceGrave));
             string root = HostFixture.NewRoot();
             Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(root, "BepInEx", "config", "gk2.movebuilding.cfg"), "[Debug]\nDiagnostics = true\n");
-            string log = HostFixture.RunProcess(root, "spawn builder_desk 0 0\nspawn graveyard_desk 25 0\nspawn graveyard_module_1 30 0\nspawn grave_stone 29 -1\nspawn chest_1 3 0\n"
+            string log = HostFixture.RunProcess(root, "spawn builder_desk 0 0\nspawn chest_1 3 0\n"
                 + "desk builder_desk\nchoose Move\ncursor 3 0\nclick\nframe 3\ncursor 3 3\nclick\nframe 3\nrclick\npeer buildtools edit on\ndesk builder_desk\nchoose Remove\ncursor 3 3\nclick\npeer buildtools edit off\nrclick\nwait 2\n"
-                + "desk graveyard_desk\nchoose Move\ncursor 29 -1\nclick\nframe 3\ncursor 31 1\nframe 2\n", "buildtools");
+                + PlaceGrave + "spawn grave_stone 29 -1\ndesk graveyard_desk\nchoose Move\ncursor 29 -1\nclick\nframe 3\ncursor 31 1\nframe 2\n", "buildtools");
             Assert.Contains("[Diag] [gk2.movebuilding 0.7.5] plugins loaded: gk2.BuildTools 1.0.0 | not loaded: gk2.ZombieChores", log);
             Assert.Contains("[Diag] [gk2.movebuilding 0.7.5] records at start: jobs.v1 absent", log);
             Assert.Contains("published at start: gk2.movebuilding.v1 published, 4 fields (version,moved,lastMoves,onMoved); gk2.sydavik.settings.v1 published", log);
             Assert.Contains("[Diag] upgrade in place skipped on SetTarget: a move of ours is active", log);
             Assert.Contains("[Diag] skipped because of Build Tools", log);
             Assert.Contains("GraveDiag (move): active=True", log);
+            Assert.Contains("GraveDiag (grave_empty_place_p): active=True", log);
         }
     }
 }
