@@ -49,9 +49,9 @@ internal static class LinkedStorageCompat
                 // visibility.
                 var f = type.GetField("Pointers", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
                 _pointers = f != null ? f.GetValue(null) : null;
-                // Remove is looked up on the table's runtime type; if that type has several Remove
-                // overloads, the lookup throws, and that is logged below.
-                _remove = _pointers != null ? _pointers.GetType().GetMethod("Remove") : null;
+                // Remove is looked up on the table's runtime type by its pointer parameter, so a
+                // type with several Remove overloads still gives the one that takes a pointer.
+                _remove = _pointers != null ? _pointers.GetType().GetMethod("Remove", new[] { typeof(WgoBuildPointer) }) : null;
                 if (_remove == null)
                 {
                     // Without Remove the table is forgotten, so later calls return at once.

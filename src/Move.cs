@@ -1123,7 +1123,7 @@ namespace GK2MoveBuilding
                             WgoData att = z.AttachedWgoData;
                             // A spot counts as held only when the zombie's station names him as
                             // worker and, if the row gives a crafter id, that station has it.
-                            bool works = att != null && ReferenceEquals(att.Worker, z) && (spot[4].Length == 0 || att.id == spot[4]);
+                            bool works = att != null && SameId(att.Worker, z) && (spot[4].Length == 0 || att.id == spot[4]);
                             if (works)
                             {
                                 held.Add(res.Get(spot[0], ""));
@@ -1197,6 +1197,8 @@ namespace GK2MoveBuilding
                         Plugin.Log.LogInfo("Move: " + old.Data.id + " was carried with its crafts");
                         return;
                     }
+                    // The carry changed nothing: the fresh building, placed for free, is taken away.
+                    MainGame.Instance.GameSave.worldData.RemoveWgoDataFromGameScene(fresh, true);
                 }
                 catch (Exception e)
                 {

@@ -512,10 +512,12 @@ namespace GK2MoveBuilding
                 _canvas.worldCamera = root.worldCamera;
                 _canvas.planeDistance = root.planeDistance;
             }
-            _canvas.sortingLayerID = gameCanvas.sortingLayerID;
+            // A nested canvas that doesn't override sorting draws at its root's layer and order.
+            Canvas sorting = gameCanvas.overrideSorting ? gameCanvas : root;
+            _canvas.sortingLayerID = sorting.sortingLayerID;
             // One above the window's canvas, so the icon draws over the window and nothing else
             // moves.
-            _canvas.sortingOrder = gameCanvas.sortingOrder + 1;
+            _canvas.sortingOrder = sorting.sortingOrder + 1;
         }
 
         static void Show() { if (_root != null && !_root.activeSelf) _root.SetActive(true); }

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
 using Xunit;
 
 namespace GK2MoveBuilding.Tests
@@ -88,6 +90,16 @@ show");
             Assert.Contains("a porter was stuck on a building that is gone - sent back to its post", log);
             Assert.Contains("zombie 00000000-0000-0000-0000-000000000009 at (10, -1) rot 0 zone base AttachedToWork at porter_station\n", log);
             Assert.Contains("workbench 00000000-0000-0000-0000-00000000000a at (-8, 3) rot 0 zone base\n", log);
+
+            // A station whose worker is another instance of the same zombie, as a load can give,
+            // still has him: his work spot and the builder's point stay taken.
+            Run("new\nspawn builder_clay_sand 8 -6\nspawn clay_zombie_crafter 3 0\nspawn zombie 3 -1\nwork zombie clay_zombie_crafter\nres builder_clay_sand clay_zombie_1 1");
+            var z = (ZombieWgoData)MainGame.WorldData.GetWgoData("zombie");
+            Traverse.Create(z.GameResStr).Field("values").GetValue<Dictionary<string, string>>()["clay_point"] = "clay_zombie_1";
+            Traverse.Create(z.AttachedWgoData).Field("worker").SetValue(AccessTools.Method(typeof(object), "MemberwiseClone").Invoke(z, null));
+            Run("load slot1\nwait 5.5");
+            Assert.Equal("clay_zombie_1", z.GameResStr.Get("clay_point", ""));
+            Assert.Equal(1, MainGame.WorldData.GetWgoData("builder_clay_sand").GetGameResInt("clay_zombie_1"));
         }
     }
 }

@@ -1,3 +1,6 @@
+using HarmonyLib;
+using LazyBearTechnology;
+using UnityEngine;
 using Xunit;
 
 namespace GK2MoveBuilding.Tests
@@ -56,6 +59,17 @@ namespace GK2MoveBuilding.Tests
 
             log = Run("new\nspawn builder_desk 0 0\nspawn furnace_1 3 0\ngive stone 4\ngive iron 2\npad on\nopen furnace_1\npadkey CharacterWindow\nwait 0.6\npad off\nshow");
             Assert.Contains("furnace_2_place 00000000-0000-0000-0000-000000000004 at (3, 0)", log);
+
+            // A window whose canvas is nested, with no sorting of its own, draws at its root
+            // canvas's order: the arrow goes one above that.
+            Run("new\nspawn furnace_1 3 0\nopen furnace_1");
+            var nest = new GameObject("Root", typeof(RectTransform));
+            nest.AddComponent<Canvas>().sortingOrder = 10;
+            ((Component)LazyWindowsStackController.ActiveWindow).transform.SetParent(nest.transform, false);
+            Run("frame");
+            Assert.Equal(11, ((Canvas)AccessTools.Field(typeof(UpgradeIcon), "_canvas").GetValue(null)).sortingOrder);
+            Run("close");
+            UnityEngine.Object.Destroy(nest);
         }
     }
 }

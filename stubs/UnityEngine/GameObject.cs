@@ -529,6 +529,9 @@ namespace UnityEngine
 
         public int sortingOrder { get; set; }
 
+        // A nested canvas draws at its root's order unless it overrides sorting.
+        public bool overrideSorting { get; set; }
+
         public Canvas rootCanvas
         {
             get
