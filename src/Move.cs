@@ -872,28 +872,28 @@ namespace GK2MoveBuilding
             try
             {
                 Vector3? to = null;
-                PlayerData pdBB = MainGame.PlayerData;
+                PlayerData player = MainGame.PlayerData;
                 // Putting the zombie in the player's hands is tried first. The zone is told
                 // beforehand because the zombie leaves the scene.
-                if (pdBB != null && pdBB.HasFreeOverheadSlot)
+                if (player != null && player.HasFreeOverheadSlot)
                 {
                     try
                     {
                         if (z.WorldZoneData != null) z.WorldZoneData.NotifyWgoDataChanged();
                     }
                     catch { }
-                    MainGame.ZombieSystemData.PutZombieFromGameSceneToStoreForPlayer(pdBB, z);
+                    MainGame.ZombieSystemData.PutZombieFromGameSceneToStoreForPlayer(player, z);
                     Plugin.Log.LogInfo("Move: the zombie from " + z.Position + " is now in the player's hands");
                     return;
                 }
-                if (pdBB != null && pdBB.currentGameSceneId == z.WorldId)
+                if (player != null && player.currentGameSceneId == z.WorldId)
                 {
-                    Vector2 d = pdBB.Direction;
+                    Vector2 d = player.Direction;
                     Vector3 back = new Vector3(d.x, 0f, d.y);
                     // 1.5 units from the player along the direction the player faces; when that
                     // direction is near zero (squared length up to 0.01) the world back vector is
                     // used.
-                    to = pdBB.position.Value + (back.sqrMagnitude > 0.01f ? back.normalized : Vector3.back) * 1.5f;
+                    to = player.position.Value + (back.sqrMagnitude > 0.01f ? back.normalized : Vector3.back) * 1.5f;
                 }
                 else if (station != null && station.WorldId == z.WorldId)
                     to = station.Position + new Vector3(0f, 0f, -1.5f);
@@ -1220,9 +1220,9 @@ namespace GK2MoveBuilding
                 _removed = data;
 
                 // The old id and zone are read before the removal, for the move record and the porters.
-                SGuid oldIdMf = null;
-                WorldZoneData oldZoneMf = null;
-                try { oldIdMf = new SGuid(data.UniqueId.Guid); oldZoneMf = data.WorldZoneData; } catch { }
+                SGuid oldId = null;
+                WorldZoneData oldZone = null;
+                try { oldId = new SGuid(data.UniqueId.Guid); oldZone = data.WorldZoneData; } catch { }
                 // The order matters: the links come off first, then the worker goes, the contents
                 // drop, the remove effects run on the still-present data, the belt cells go, and
                 // only then is the data taken out.
@@ -1236,8 +1236,8 @@ namespace GK2MoveBuilding
 
                 FinishPlaced();
                 if (carried != null) PutInto(placed, carried);
-                if (placed != null) { try { MoveRecord.Add(oldIdMf, placed); } catch (Exception e) { Plugin.Log.LogWarning("Move: record: " + e.Message); } }
-                if (placed != null) Porters.Retarget(oldIdMf, oldZoneMf, placed);
+                if (placed != null) { try { MoveRecord.Add(oldId, placed); } catch (Exception e) { Plugin.Log.LogWarning("Move: record: " + e.Message); } }
+                if (placed != null) Porters.Retarget(oldId, oldZone, placed);
             }
             catch (Exception e)
             {
@@ -1899,7 +1899,6 @@ namespace GK2MoveBuilding
             if (data == null) return;
             try
             {
-                _ = MainGame.Instance.GameSave.worldData;
                 // Copies of the lists are walked, because removing links changes them. Each link
                 // is removed on both sides.
                 foreach (SGuid other in new List<SGuid>(data.AttachedWorkbenchExtensions ?? new List<SGuid>()))
@@ -2088,8 +2087,8 @@ namespace GK2MoveBuilding
                 foreach (Wgo w in UnityEngine.Object.FindObjectsByType<Wgo>(FindObjectsSortMode.None))
                 {
                     if (w == null || w.Data == null) continue;
-                    // Only wgos within 6 units (squared 36) of the new spot are redrawn.
-                    if ((w.transform.position - _sweepAt).sqrMagnitude > 36f) continue;
+                    // Only wgos within NeighbourRange (6 units) of the new spot are redrawn.
+                    if ((w.transform.position - _sweepAt).sqrMagnitude > NeighbourRange * NeighbourRange) continue;
                     try { w.DrawWidgets(); redrawn++; }
                     catch { }
                 }
