@@ -234,8 +234,8 @@ namespace GK2MoveBuilding
         // Whether a live building belongs to one of the lines.
         static bool IsLine(Wgo w)
         {
-            string id; int tier;
-            return w != null && w.Data != null && TierOf(w.Data.id, out id, out tier);
+            string line; int tier;
+            return w != null && w.Data != null && TierOf(w.Data.id, out line, out tier);
         }
 
         public static void OnSpawn(Wgo __result)

@@ -26,7 +26,7 @@ namespace GK2MoveBuilding
         // Set while ClearLayout removes the empty places and their layout.
         internal static bool Bypass;
 
-        static MethodInfo AreaRect;
+        static MethodInfo _areaRect;
         static MethodInfo _undestroyable;
 
         public static void Hover(Vector3 center)
@@ -102,7 +102,7 @@ namespace GK2MoveBuilding
             // later one.
             _clearable = null;
             _clearWith = null;
-            var datas = new HashSet<Wgo>();
+            var views = new HashSet<Wgo>();
             var seen = new List<string>();
 
             // The probe box keeps the full height of the build cast box but only a tenth of its
@@ -117,7 +117,7 @@ namespace GK2MoveBuilding
                 Collider c = Hits[t];
                 if (c == null) continue;
                 Wgo w = c.GetComponentInParent<Wgo>();
-                if (w == null || w.Data == null || !datas.Add(w)) continue;
+                if (w == null || w.Data == null || !views.Add(w)) continue;
                 seen.Add(w.Data.id);
                 string reason = Reason(w);
                 if (reason != null) return reason;
@@ -131,7 +131,7 @@ namespace GK2MoveBuilding
                 var fromData = new HashSet<WgoData>(z.GetWgoDataByRect(new Rect(_center.x - 0.1f, _center.z - 0.1f, 0.2f, 0.2f)).Where(d => d != null));
                 // Objects already judged by the physics pass are taken out so Reason runs at most
                 // once per object; the "*" mark in the log tells the zone-data finds apart.
-                foreach (var w in datas) fromData.Remove(w.Data);
+                foreach (var w in views) fromData.Remove(w.Data);
                 if (fromData.Count > 0)
                     foreach (var w in UnityEngine.Object.FindObjectsOfType<Wgo>())
                     {
@@ -335,7 +335,7 @@ namespace GK2MoveBuilding
             object[] args = { default(Rect) };
             // The method lookup is cached after the first call; if it can't be found, the area
             // counts as empty.
-            var m = AreaRect ?? (AreaRect = AccessTools.Method(typeof(Wgo), "TryGetCustomBuildAreaRect"));
+            var m = _areaRect ?? (_areaRect = AccessTools.Method(typeof(Wgo), "TryGetCustomBuildAreaRect"));
             // The Rect goes through the args array because the game method returns it as an out
             // parameter.
             if (m == null || !(bool)m.Invoke(w, args)) return r;
