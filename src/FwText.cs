@@ -39,7 +39,7 @@ namespace GK2MoveBuilding
             return FrameworkLocalization.CurrentLanguage;
         }
 
-        // The language the Localization folder's csv files are keyed by. The Language config
+        // The language the Localization folder's json files are keyed by. The Language config
         // entry wins when filled in; otherwise follow the game's language.
         private static string FileLang()
         {
@@ -64,8 +64,7 @@ namespace GK2MoveBuilding
                 // Only the first call does the lookup. Later calls return the stored value, even
                 // if the override or the game's language changes afterwards.
                 if (_idx != -2) return _idx;
-                string lang = null;
-                lang = FileLang();
+                string lang = FileLang();
                 // The lookup is done in lower case with the invariant culture, so "RU", "ru-RU"
                 // and "Ru" all map to the Russian column.
                 lang = (lang ?? "en").ToLowerInvariant();

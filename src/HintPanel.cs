@@ -286,7 +286,7 @@ internal static class HintPanel
             var colGap = 0.5f * capSize; // between a keycap and its description (keycap = game button size)
 
             var wRows = new List<Vector2>();
-            var inner = (float)0; // widest [keycap][desc] row
+            var inner = 0f; // widest [keycap][desc] row
             foreach (var r in _rows)
             {
                 // A keycap is at least square and gets 0.3 cap of padding on each side of its

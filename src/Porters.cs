@@ -45,8 +45,7 @@ namespace GK2MoveBuilding {
 
         // Every zombie on the scene, as the game hands it back by its id.
         private static IEnumerable<ZombieWgoData> Zombies() {
-            object sys = _zsdGetter.Invoke(null, null);
-            var zsd = sys as ZombieSystemData;
+            var zsd = _zsdGetter.Invoke(null, null) as ZombieSystemData;
             if (zsd != null) {
                 if (zsd.zombieOnSceneWgoIds == null) yield break;
                 // The id list is copied first so the game can add or remove zombies while this

@@ -159,8 +159,8 @@ namespace GK2MoveBuilding
                 catch { }
                 // Fields that hold nothing with an id, or whose tier is the last one, are passed
                 // over; the first field leading to a next tier and a live view is the one used.
-                if (d == null || ((ObjectLinkedToDefinition<WGODef>)d).id == null) continue;
-                string next = Upgrade.NextTier(((ObjectLinkedToDefinition<WGODef>)d).id);
+                if (d == null || d.id == null) continue;
+                string next = Upgrade.NextTier(d.id);
                 if (next == null) continue;
                 // The view of that very building, found by its unique id.
                 Wgo view = null;
@@ -482,7 +482,7 @@ namespace GK2MoveBuilding
             // Anchors and pivot are at the bottom-left, so anchoredPosition and sizeDelta give the
             // icon's box in canvas units, and that box is compared against the tooltips' screen
             // rects.
-            Rect you = new Rect(_button.anchoredPosition, _button.sizeDelta);
+            Rect icon = new Rect(_button.anchoredPosition, _button.sizeDelta);
             foreach (RectTransform box in Popups)
             {
                 if (box == null || !box.gameObject.activeInHierarchy) continue;
@@ -493,7 +493,7 @@ namespace GK2MoveBuilding
                 // The same camera rule as Place.
                 Camera cam = root != null && root.renderMode != RenderMode.ScreenSpaceOverlay
                     ? root.worldCamera : null;
-                if (ScreenRect(box, cam).Overlaps(you)) return true;
+                if (ScreenRect(box, cam).Overlaps(icon)) return true;
             }
             return false;
         }
