@@ -357,7 +357,7 @@ namespace GK2MoveBuilding
         // --- the plugins ---
         // PluginInfo is BepInEx's own record of a loaded plugin (Guid, Metadata.Version).
 
-        private static string Name() { return "[gk2.movebuilding 0.7.5]"; }
+        private static string Name() { return "[" + Plugin.Guid + " " + Plugin.Version + "]"; }
 
         private static bool Find(IDictionary<string, PluginInfo> infos, string guid, out string version)
         {
@@ -392,7 +392,7 @@ namespace GK2MoveBuilding
                 foreach (var kv in infos)
                 {
                     if (others.Contains(kv.Key)) continue;
-                    if (kv.Key.Equals("gk2.movebuilding", StringComparison.OrdinalIgnoreCase)) continue; // this mod names itself
+                    if (kv.Key.Equals(Plugin.Guid, StringComparison.OrdinalIgnoreCase)) continue; // this mod names itself
                     string v = "?";
                     try { v = kv.Value.Metadata.Version.ToString(); } catch { }
                     all.Add(kv.Key + " " + v);

@@ -39,7 +39,7 @@ namespace GK2MoveBuilding
         {
             // If an entry with this id, in any casing, is already listed, the call returns, so
             // repeated calls register once.
-            foreach (RegisteredMod m in FrameworkApi.Mods) if (m?.Metadata != null && string.Equals(m.Metadata.Id, "gk2.movebuilding", StringComparison.OrdinalIgnoreCase)) return;
+            foreach (RegisteredMod m in FrameworkApi.Mods) if (m?.Metadata != null && string.Equals(m.Metadata.Id, Plugin.Guid, StringComparison.OrdinalIgnoreCase)) return;
             SectionNames.Install();
             FrameworkApi.RegisterMod(new Entry(), plugin.Config);
             Plugin.Log.LogInfo("Registered in GK2 Mod Framework");
@@ -50,7 +50,7 @@ namespace GK2MoveBuilding
         private sealed class Entry : Gk2ModBase
         {
             private readonly Gk2ModMetadata _meta = new Gk2ModMetadata(
-                "gk2.movebuilding", "GK2 Move Buildings", "Mod Author", "0.7.5",
+                Plugin.Guid, "GK2 Move Buildings", "Mod Author", Plugin.Version,
                 FwText.L("Moves buildings with a Move button in the build menu, upgrades a building in place, and copies and pastes parts of the underground factory as blueprints."), false, false);
             private readonly System.Collections.Generic.IReadOnlyList<Gk2ModDependency> _deps = new[] { new Gk2ModDependency(FrameworkGuid, "0.1.0", "0.2.0", false) };
 

@@ -53,8 +53,8 @@ namespace GK2MoveBuilding
             _plugin = plugin;
             var mod = new SaMod
             {
-                Guid = "gk2.movebuilding",
-                Version = "0.7.5",
+                Guid = Plugin.Guid,
+                Version = Plugin.Version,
                 Order = 40,
                 Nexus = "https://www.nexusmods.com/graveyardkeeper2/mods/57",
                 FaqPage = "move-buildings",
