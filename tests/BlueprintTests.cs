@@ -23,7 +23,7 @@ namespace GK2MoveBuilding.Tests
 
         private const string CopyAll = "desk mf_desk\nchoose \"Copy area\"\ncursor -28 2\nclick\ncursor -25 2\nclick\n";
 
-        // Job 9: two clicks span an area, a name is asked, the text goes to the clipboard and a
+        // Two clicks span an area, a name is asked, the text goes to the clipboard and a
         // file; it decodes to each piece's id, offset, rotation, filters and craft. An empty area
         // says so; Blueprints off hides the entries.
         [Fact]
@@ -53,7 +53,7 @@ namespace GK2MoveBuilding.Tests
             Assert.DoesNotContain("entry: Paste blueprint", log);
         }
 
-        // Job 10: a paste turned once places every piece at its offset and rotation with its
+        // A paste turned once places every piece at its offset and rotation with its
         // filters and craft, the cost taken; the checked mistakes each say why.
         [Fact]
         public void PasteBlueprint()
@@ -84,7 +84,7 @@ namespace GK2MoveBuilding.Tests
             Assert.Contains("build mode: off", log);
         }
 
-        // Job 11: the library saves the clipboard's blueprint, renames a file (the file follows),
+        // The library saves the clipboard's blueprint, renames a file (the file follows),
         // copies its text out and deletes it on a second click.
         [Fact]
         public void Library()

@@ -13,7 +13,7 @@ namespace GK2MoveBuilding.Tests
 
         private string Run(string script) { return _f.Host.Run(script); }
 
-        // Job 12: the rusty axe can be destroyed once a better one is carried and the setting is
+        // The rusty axe can be destroyed once a better one is carried and the setting is
         // on; the give-back switch returns each lost rusty tool, says so, turns itself off, and
         // with a full bag says there is no room.
         [Fact]
@@ -33,7 +33,7 @@ namespace GK2MoveBuilding.Tests
             Assert.Contains("say: No room in the bag for: Rusty pickaxe, Rusty hammer, Rusty shovel, Rusty sword, Rusty armor.", log);
         }
 
-        // Job 13: a remove click hides a garden's scarecrow and a load keeps it hidden; with the
+        // A remove click hides a garden's scarecrow and a load keeps it hidden; with the
         // move key it follows the cursor and the next click puts it down; bringing them back shows
         // every one where the game had it.
         [Fact]
@@ -49,7 +49,7 @@ namespace GK2MoveBuilding.Tests
             Assert.Contains("scarecrow_on_stick at (-4, 6)\n", log);
         }
 
-        // Job 18: on a loaded save bodies in garden beds drop beside them, a zombie whose station
+        // On a loaded save bodies in garden beds drop beside them, a zombie whose station
         // names another is set free and a stale work spot is cleared; after a move porters and
         // orders point at the new place, a porter stuck on a building that is gone goes back to
         // its post, and a link to a building that is gone is dropped when build mode closes.

@@ -10,7 +10,7 @@ namespace GK2MoveBuilding.Tests
 
         private string Run(string script) { return _f.Host.Run(script); }
 
-        // Job 2: with the move key a chest goes to a new place, contents, facing and all, free;
+        // With the move key a chest goes to a new place, contents, facing and all, free;
         // without the key the click demolishes; the clerk's desk and an object the game can't
         // build are refused and stay.
         [Fact]
@@ -33,7 +33,7 @@ namespace GK2MoveBuilding.Tests
             Assert.Contains("drop iron x1 at (-3, -3)", log);
         }
 
-        // Job 3: the Move entry of a desk's build window shows a move icon, never the remove one,
+        // The Move entry of a desk's build window shows a move icon, never the remove one,
         // and picks up with a plain click; keep moving picks the next one; with it off build mode
         // closes after placing.
         [Fact]
@@ -51,7 +51,7 @@ namespace GK2MoveBuilding.Tests
             Assert.Contains("build mode: off", log);
         }
 
-        // Job 4: a grave keeps its data and changes zone place; a factory piece moves with its
+        // A grave keeps its data and changes zone place; a factory piece moves with its
         // contents on the conveyor pointer while a machine's start belt is refused; a station
         // with crafts moves crafts and all and its zombie is let go; a workbench's extension is
         // linked again at its new place.
@@ -119,7 +119,7 @@ say");
             Assert.Matches(@"workbench 00000000-0000-0000-0000-00000000000b at \(-6, 0\) rot 0 zone base extensions [0-9a-f-]+", log);
         }
 
-        // Job 5: with CarryContents off the items drop at the old place; only fuel goes along.
+        // With CarryContents off the items drop at the old place; only fuel goes along.
         [Fact]
         public void WithoutCarryOnlyFuelGoesAlong()
         {
@@ -128,7 +128,7 @@ say");
             Assert.Contains("drop iron x1 at (3, 0)", log);
         }
 
-        // Job 6: a refused removal says why; an empty protected layout can go once unlocked; with
+        // A refused removal says why; an empty protected layout can go once unlocked; with
         // the move key a layout holding only empty grave places is cleared, places and layout.
         [Fact]
         public void RemoveHintsAndProtectedLayouts()

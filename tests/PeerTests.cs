@@ -9,7 +9,7 @@ namespace GK2MoveBuilding.Tests
         private readonly HostFixture _f;
         public PeerTests(HostFixture f) { _f = f; }
 
-        // Job 16: without the framework nothing of it is touched; loaded first, the plug-in
+        // Without the framework nothing of it is touched; loaded first, the plug-in
         // registers once, with its settings under the translated section titles.
         [Fact]
         public void FrameworkRegistersOnce()
@@ -24,7 +24,7 @@ namespace GK2MoveBuilding.Tests
         private const string PasteFactory = "spawn mf_desk -30 0\nspawn conveyor_chest -28 2\nspawn conveyor_belt -27 2\ndesk mf_desk\nchoose \"Copy area\"\ncursor -28 2\nclick\ncursor -27 2\nclick\npress Save\n"
             + "desk mf_desk\nchoose \"Paste blueprint\"\npress Paste\ncursor -28 -5\nclick\ndialog\n";
 
-        // Job 19: each peer mod, loaded before the plug-in: Shopping List takes a paste's cost;
+        // Each peer mod, loaded before the plug-in: Shopping List takes a paste's cost;
         // Build Tools busy lets the game's removal run and its plan mode keeps the plug-in's click
         // out; Linked Storage's pointer table lets a move's pointer go; Full Building Refund gives
         // the upgrade refund.

@@ -9,7 +9,7 @@ namespace GK2MoveBuilding.Tests
         private readonly HostFixture _f;
         public StartTests(HostFixture f) { _f = f; }
 
-        // Job 1: the plug-in starts in its host and writes every setting with its description.
+        // The plug-in starts in its host and writes every setting with its description.
         [Fact]
         public void StartWritesEverySettingUnderItsSection()
         {
@@ -23,7 +23,7 @@ namespace GK2MoveBuilding.Tests
             Assert.Equal(998, tag.Order);
         }
 
-        // Job 1: an old file's values land under the new sections; a one-shot left on is only
+        // An old file's values land under the new sections; a one-shot left on is only
         // switched off.
         [Fact]
         public void OldSettingsAreCarriedOverAndOneShotsNotRun()
@@ -42,7 +42,7 @@ namespace GK2MoveBuilding.Tests
             Assert.DoesNotContain("CarryContents = true", cfg);
         }
 
-        // Job 14: the Language setting switches the plug-in's texts, a Localization file beside
+        // The Language setting switches the plug-in's texts, a Localization file beside
         // the DLL overrides a text, and empty follows the game's language.
         [Fact]
         public void LanguageSwitchesTheTexts()
@@ -60,7 +60,7 @@ namespace GK2MoveBuilding.Tests
             finally { File.Delete(file); }
         }
 
-        // Job 15: this plug-in hosts the shared settings window; F8 opens it with the plug-in's
+        // This plug-in hosts the shared settings window; F8 opens it with the plug-in's
         // settings by section; a change there changes the config entry; the FAQ opens its page.
         [Fact]
         public void SettingsWindow()
@@ -82,7 +82,7 @@ namespace GK2MoveBuilding.Tests
 
         private const string PlaceGrave = "spawn graveyard_desk 25 0\nspawn graveyard_module_1 30 0\ndesk graveyard_desk\nchoose \"Grave place\"\ncursor 29 1\nframe 2\nrclick\n";
 
-        // Job 17: with diagnostics on, the start names the family plug-ins loaded, the shared
+        // With diagnostics on, the start names the family plug-ins loaded, the shared
         // records and what this plug-in published; skipped decisions and a grave being placed
         // are logged too, and the grave lines only then.
         [Fact]

@@ -15,7 +15,7 @@ namespace GK2MoveBuilding.Tests
 
         private const string SiteOverChest = "new\nspawn builder_desk 0 0\nspawn chest_1 3 0 wood:2 coal:1\ngive wood 3\ngive iron 1\ndesk builder_desk\nchoose \"Sturdy chest\"\ncursor 3 0\nclick\nrclick\nwait 1.2\n";
 
-        // Job 7: a site of the next tier built over a chest hides it; finishing the site leaves
+        // A site of the next tier built over a chest hides it; finishing the site leaves
         // one better chest holding the old items and the old one's refund drops; tearing the site
         // down shows the old chest again; with UpgradeInPlace off nothing is hidden.
         [Fact]
@@ -39,7 +39,7 @@ namespace GK2MoveBuilding.Tests
             Assert.Contains("say: Can't build here.", log);
         }
 
-        // Job 8: the arrow on a station's window puts the next tier's site on it, paid from the
+        // The arrow on a station's window puts the next tier's site on it, paid from the
         // bag and the desk's stores; each mistake says why; the pad action presses it too.
         [Fact]
         public void UpgradeArrow()
